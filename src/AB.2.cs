@@ -1,0 +1,14 @@
+namespace PRIRATIX.Device.PLC
+{
+    /// <summary>
+    /// Adds no members of its own, so all behaviour comes from PlcBase.
+    /// </summary>
+    public class AB:PlcBase
+    {
+        public AB(IPlcComm comm, PlcConfig config, PRIRATIX.Modular.Log.Logger log) : base(comm, config, log)
+        {
+        }
+    }
+
+
+}

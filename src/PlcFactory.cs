@@ -1,0 +1,318 @@
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using S7.Net;
+using System.IO;
+using PRIRATIX.Modular.Log;
+using Newtonsoft.Json;
+
+namespace PRIRATIX.Device.PLC
+{
+    /// <summary>
+    /// Builds PLC objects from JSON and caches one instance per config Id, shared by every caller
+    /// asking for that Id.
+    /// </summary>
+    public static class PlcFactory
+    {
+        public static PlcBase CreateInstance(string configJson, Logger logger)
+        {
+            try
+            {
+                var config = JsonConvert.DeserializeObject<PlcConfig>(configJson);
+                // Unknown brands or a brand paired with a transport not listed in FactoryMap
+                // return null instead of throwing.
+                if (config != null && FactoryMap.ContainsKey((int)config.Brand) && FactoryMap[(int)config.Brand].Contains((int)config.Comm))
+                {
+                    string id = config.Id;
+                    // The lock covers the cache check, disposal and insertion so two callers with
+                    // the same Id cannot both create a connection.
+                    lock (locker)
+                    {
+                        if (dic.ContainsKey(id))
+                        {
+                            // Change detection compares serialized text, so any difference in
+                            // formatting, key order or whitespace from how Newtonsoft writes the
+                            // config counts as a change and recreates the connection.
+                            string config2 = JsonConvert.SerializeObject(dic[id].Config);
+                            if (config2 != configJson)
+                            {
+                                // The old instance is disposed before removal so its connection is
+                                // closed before a new one opens to the same controller.
+                                dic[id].Dispose();
+                                dic.Remove(id);
+                            }
+                        }
+                        if (!dic.ContainsKey(id))
+                        {
+                            // A null transport, such as an S7Net or MC address without a port,
+                            // leaves nothing cached and the method returns null.
+                            var comm = CreateComm(config);
+                            if (comm != null)
+                            {
+                                switch (config.Brand)
+                                {
+                                    case DeviceBrand.Melsec:
+                                        PlcBase melsec = new Melsec(comm, config, logger);
+                                        dic.Add(id, melsec);
+                                        break;
+                                    case DeviceBrand.Siemens:
+                                        PlcBase siemens = new Siemens(comm, config, logger);
+                                        dic.Add(id, siemens);
+                                        break;
+                                    case DeviceBrand.AB:
+                                        PlcBase ab = new AB(comm, config, logger);
+                                        dic.Add(id, ab);
+                                        break;
+                                    case DeviceBrand.AMSAMOTION:
+                                        PlcBase gs = new AMSAMOTION(comm, config, logger);
+                                        dic.Add(id, gs);
+                                        break;
+                                    case DeviceBrand.MODBUSPLC:
+                                        PlcBase modbusPlc = new ModbusPLC(comm, config, logger);
+                                        dic.Add(id, modbusPlc);
+                                        break;
+                                    case DeviceBrand.OPCUAPLC:
+                                        PlcBase opcUaPLC = new OpcUaPLC(comm, config, logger);
+                                        dic.Add(id, opcUaPLC);
+                                        break;
+                                    default:
+                                        break;
+                                }
+                            }
+                        }
+                    }
+                    // This read is outside the lock, so another thread may replace the entry
+                    // between the check and the return.
+                    if (dic.ContainsKey(id))
+                    {
+                        return dic[id];
+                    }
+                }
+            }
+            catch
+            {
+                // Exceptions from parsing or construction propagate unchanged to the caller.
+                throw;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Same caching as CreateInstance, but the text comes from a file and the path is stored on
+        /// the new instance.
+        /// </summary>
+        public static PlcBase CreateInstanceByFile(string configPath, Logger logger)
+        {
+            try
+            {
+                string configJson = File.ReadAllText(configPath);
+                var config = JsonConvert.DeserializeObject<PlcConfig>(configJson);
+                if (config != null && FactoryMap.ContainsKey((int)config.Brand) && FactoryMap[(int)config.Brand].Contains((int)config.Comm))
+                {
+                    string id = config.Id;
+                    lock (locker)
+                    {
+                        if (dic.ContainsKey(id))
+                        {
+                            string config2 = JsonConvert.SerializeObject(dic[id].Config);
+                            // The file text, including its indentation, is compared with
+                            // re-serialized JSON, so a pretty-printed file never matches and the
+                            // connection is rebuilt on every call.
+                            if (config2 != configJson)
+                            {
+                                dic[id].Dispose();
+                                dic.Remove(id);
+                            }
+                        }
+                        if (!dic.ContainsKey(id))
+                        {
+                            var comm = CreateComm(config);
+                            if (comm != null)
+                            {
+                                switch (config.Brand)
+                                {
+                                    case DeviceBrand.Melsec:
+                                        PlcBase melsec = new Melsec(comm, config, logger) { ConfigFilePath = configPath };
+                                        dic.Add(id, melsec);
+                                        break;
+                                    case DeviceBrand.Siemens:
+                                        PlcBase siemens = new Siemens(comm, config, logger) { ConfigFilePath = configPath };
+                                        dic.Add(id, siemens);
+                                        break;
+                                    case DeviceBrand.AB:
+                                        PlcBase ab = new AB(comm, config, logger) { ConfigFilePath = configPath };
+                                        dic.Add(id, ab);
+                                        break;
+                                    case DeviceBrand.AMSAMOTION:
+                                        PlcBase gs = new AMSAMOTION(comm, config, logger) { ConfigFilePath = configPath };
+                                        dic.Add(id, gs);
+                                        break;
+                                    case DeviceBrand.MODBUSPLC:
+                                        PlcBase modbusPlc = new ModbusPLC(comm, config, logger) { ConfigFilePath = configPath };
+                                        dic.Add(id, modbusPlc);
+                                        break;
+                                    case DeviceBrand.OPCUAPLC:
+                                        PlcBase opcUaPLC = new OpcUaPLC(comm, config, logger) { ConfigFilePath = configPath };
+                                        dic.Add(id, opcUaPLC);
+                                        break;
+                                    default:
+                                        break;
+                                }
+                            }
+                        }
+                    }
+                    if (dic.ContainsKey(id))
+                    {
+                        return dic[id];
+                    }
+                }
+            }
+            catch
+            {
+                throw;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Returns null for a transport type with no case here.
+        /// </summary>
+        private static IPlcComm CreateComm(PlcConfig config)
+        {
+            IPlcComm comm = null;
+            switch (config.Comm)
+            {
+                case CommType.MODBUSTCP:
+                    {
+                        comm = new Comm_ModbusTCP(config.IP);
+                        break;
+                    }
+                case CommType.MXComponent:
+                    {
+                        comm = new Comm_MXComponent(config.IP);
+                        break;
+                    }
+                case CommType.OPCUA:
+                    {
+                        comm = new Comm_OPCUA(config.IP);
+                        break;
+                    }
+                case CommType.S7Net:
+                    {
+                        var test = config.IP.Split(':');
+                        if (test.Length >= 2)
+                        {
+                            string ip = test[0];
+                            // A non-numeric port parses to 0, which the fallback constructors
+                            // below still receive.
+                            int.TryParse(test[1], out int port);
+                            CpuType cpuType;
+                            switch (config.Model)
+                            {
+                                case DeviceModel.S7_1500: cpuType = CpuType.S71500; break;
+                                case DeviceModel.S7_1200: cpuType = CpuType.S71200; break;
+                                case DeviceModel.S7_400: cpuType = CpuType.S7400; break;
+                                case DeviceModel.S7_300: cpuType = CpuType.S7300; break;
+                                case DeviceModel.S7_200: cpuType = CpuType.S7200; break;
+                                case DeviceModel.S7_200Smart: cpuType = CpuType.S7200Smart; break;
+                                // Any model not listed is treated as an S7-1500.
+                                default: cpuType = CpuType.S71500; break;
+                            }
+
+                            string a = config.IP;
+                            string pattern = @"^(?<ip>((?:25[0-5]|2[0-4]\d|1\d\d|[1-9]?\d)\.){3}(?:25[0-5]|2[0-4]\d|1\d\d|[1-9]?\d))
+:(?<port>0|[1-9]\d{0,4}|[1-5]\d{4}|6[0-4]\d{3}|65[0-4]\d{2}|655[0-2]\d|6553[0-5])
+(?:(?::(?<number>\d+)|\[(?<rack>\d+),(?<slot>\d+)\]|\[v(?<ver>\d+\.\d+)\]|\[(?<size>\d+)\])){0,4}$";
+
+                            var t2 = Regex.Match(a, pattern, RegexOptions.IgnorePatternWhitespace);
+                            if (t2.Success)
+                            {
+
+                                string Ip = t2.Groups["ip"].Value;
+                                int.TryParse(t2.Groups["port"].Value, out var Port);
+                                int.TryParse(t2.Groups["number"].Value, out var Number);
+                                short.TryParse(t2.Groups["rack"].Value, out var Rack);
+                                short.TryParse(t2.Groups["slot"].Value, out var Slot);
+                                string ver = t2.Groups["ver"].Value;
+                                int.TryParse(t2.Groups["size"].Value, out var Size);
+                                // Only the exact version string "1.0" selects the first transport;
+                                // no version or any other version goes to the second.
+                                if (ver == "1.0")
+                                {
+                                    comm = new Comm_S7Net(cpuType, Ip, Port, Rack, Slot, Number, ver);
+                                }
+                                else
+                                {
+                                    comm = new Comm_S7Net_v2(cpuType, Ip, Port, Rack, Slot, Number, ver, Size);
+
+                                }
+
+                            }
+                            else
+                            {
+                                // Input the pattern rejects falls back to "ip:port[:number]" with
+                                // rack and slot 0.
+                                if (test.Length >= 3 && int.TryParse(test[2], out int num))
+                                {
+                                    comm = new Comm_S7Net(cpuType, ip, port, 0, 0, num, "");
+                                }
+                                else
+                                {
+                                    comm = new Comm_S7Net(cpuType, ip, port, 0, 0, 0, "");
+                                }
+                            }
+                          
+
+                        }
+                        break;
+                    }
+                case CommType.MC:
+                    {
+                        var test = config.IP.Split(':');
+                        if (test.Length >= 2)
+                        {
+                            string ip = test[0];
+                            int.TryParse(test[1], out int port);
+                            comm = new Comm_MC(ip, port);
+                        }
+
+                        break;
+                    }
+            }
+            return comm;
+        }
+
+        /// <summary>
+        /// 设备类型约束
+        /// </summary>
+        private static Dictionary<int, List<int>> FactoryMap = new Dictionary<int, List<int>>() {
+            {
+                (int)DeviceBrand.Melsec,
+                new List<int> {(int)CommType.MXComponent, (int)CommType.MODBUSTCP, (int)CommType.MC }
+            },
+            {
+                (int)DeviceBrand.Siemens,
+                new List<int> {(int)CommType.OPCUA, (int)CommType.S7Net, (int)CommType.MODBUSTCP }
+            },
+            {
+                (int)DeviceBrand.AB,
+                new List<int> {(int)CommType.MODBUSTCP }
+            },
+            {
+                (int)DeviceBrand.AMSAMOTION,
+                new List<int> {(int)CommType.MODBUSTCP }
+            },
+            {
+                (int)DeviceBrand.MODBUSPLC,
+                new List<int> {(int)CommType.MODBUSTCP }
+            },
+            {
+                (int)DeviceBrand.OPCUAPLC,
+                new List<int> {(int)CommType.OPCUA }
+            }
+        };
+
+        private static object locker = new object();
+        private static Dictionary<string, PlcBase> dic = new Dictionary<string, PlcBase>();
+    }
+}
