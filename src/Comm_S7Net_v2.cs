@@ -634,7 +634,7 @@ namespace PRIRATIX.Device.PLC
 
                     if (plcPool.Count < maxPoolSize)
                     {
-                        var plc = new Plc(cpuType, ip, rack, slot);
+                        var plc = new Plc(cpuType, ip, port, rack, slot);
                         plc.OpenAsync().Wait(1000 * 3);
                         if (plc.IsConnected)
                         {

@@ -533,10 +533,10 @@ namespace PRIRATIX.Device.PLC
                                 try
                                 {
                                     logMsg += string.Format("\r\n[第{0}条数据]\t{1}", i++, JsonConvert.SerializeObject(group));
-                                    // Status 1 entries, from WriteRedis, are written but stay in
-                                    // the queue. Status 2 entries, from AutoWrite, are deleted
-                                    // only after a successful write. A failed one stays and is
-                                    // retried on the next pass.
+                                    // Status 1 entries, from WriteRedis, are tried once and
+                                    // then deleted, whatever the result. Status 2 entries, from
+                                    // AutoWrite, are deleted only after a successful write. A
+                                    // failed one stays and is retried on the next pass.
                                     if (group.queueStatus == 1)
                                     {
                                         logMsg += "\r\n[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "]" + "\t写入PLC";
@@ -544,6 +544,8 @@ namespace PRIRATIX.Device.PLC
                                         {
                                             logMsg += "\r\n[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "]" + "\t" + group.groupName + ":写入成功," + reason;
                                         }
+                                        int result1 = RedisHelper.DelGroup(Config.RedisQueueName, group.groupName, ref reason);
+                                        logMsg += string.Format("\r\n[{0}]\t{1}:删除队列结果:{2},{3}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"), group.groupName, result1, reason);
                                     }
                                     else if (group.queueStatus == 2)
                                     {
@@ -784,7 +786,9 @@ namespace PRIRATIX.Device.PLC
                             continue;
                         }
                         WriteGroupEntity writeGroup = new WriteGroupEntity();
-                        writeGroup.groupName = group.Name;
+                        // Queued as "<Config.Name>.<group.Name>", the name Write looks a group
+                        // of several tags up by.
+                        writeGroup.groupName = Config.Name + "." + group.Name;
                         writeGroup.queueStatus = 2;
                         writeGroup.queueTime = DateTime.Now;
                         writeGroup.writeList = new List<ParamData>();

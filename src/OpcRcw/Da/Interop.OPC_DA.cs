@@ -111,4 +111,55 @@ namespace OpcRcw.Da
         [MarshalAs(UnmanagedType.Struct)]
         public object vDataValue;
     }
+
+    /// <summary>
+    /// IUnknown-based COM interface whose vtable follows declaration order. The _VtblGap methods
+    /// hold the slots of GetErrorString and GetStatus, which are not called.
+    /// </summary>
+    [ComImport]
+    [Guid("39C13A4D-011E-11D0-9675-0020AFD8ADB3")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    [TypeIdentifier]
+    public interface IOPCServer
+    {
+        /// <summary>
+        /// ppUnk comes back as the interface riid names, on the new group.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
+        void AddGroup([In][MarshalAs(UnmanagedType.LPWStr)] string szName, [In][MarshalAs(UnmanagedType.I4)] int bActive, [In][MarshalAs(UnmanagedType.I4)] int dwRequestedUpdateRate, [In][MarshalAs(UnmanagedType.I4)] int hClientGroup, [In] IntPtr pTimeBias, [In] IntPtr pPercentDeadband, [In][MarshalAs(UnmanagedType.I4)] int dwLCID, [MarshalAs(UnmanagedType.I4)] out int phServerGroup, [MarshalAs(UnmanagedType.I4)] out int pRevisedUpdateRate, [In] ref Guid riid, [MarshalAs(UnmanagedType.IUnknown, IidParameterIndex = 9)] out object ppUnk);
+
+        void _VtblGap1_1();
+
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
+        void GetGroupByName([In][MarshalAs(UnmanagedType.LPWStr)] string szName, [In] ref Guid riid, [MarshalAs(UnmanagedType.IUnknown, IidParameterIndex = 1)] out object ppUnk);
+
+        void _VtblGap2_1();
+
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
+        void RemoveGroup([In][MarshalAs(UnmanagedType.I4)] int hServerGroup, [In][MarshalAs(UnmanagedType.I4)] int bForce);
+    }
+
+    /// <summary>
+    /// Field order and Pack = 4 must match the native struct passed to AddItems.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 4)]
+    [TypeIdentifier("3b540b51-0378-4551-adcc-ea9b104302bf", "OpcRcw.Da.OPCITEMDEF")]
+    public struct OPCITEMDEF
+    {
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string szAccessPath;
+
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string szItemID;
+
+        public int bActive;
+
+        public int hClient;
+
+        public int dwBlobSize;
+
+        public IntPtr pBlob;
+
+        public short vtRequestedDataType;
+    }
 }

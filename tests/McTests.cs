@@ -1,0 +1,57 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using Xunit;
+using static PRIRATIX.Device.PLC.Tests.TestPlc;
+
+namespace PRIRATIX.Device.PLC.Tests
+{
+    /// <summary>
+    /// Comm_MC against the MC device stand-in on 127.0.0.1:5002.
+    /// </summary>
+    public class McTests
+    {
+        [Fact]
+        public void WritePLC_ThenReadPLC_OfDRegisters()
+        {
+            PlcBase plc = Create("Mc", DeviceBrand.Melsec, CommType.MC, "127.0.0.1:5002",
+                Tag("Mc", "Short", "Int16", "D100"),
+                Tag("Mc", "Long", "Int32", "D101", 2),
+                Tag("Mc", "Text", "String", "D110", 4));
+
+            Assert.Equal("-1234", RoundTrip(plc, "Mc.Short", "-1234"));
+            Assert.Equal("4321", RoundTrip(plc, "Mc.Long", "4321"));
+            Assert.Equal("MC-TEXT", RoundTrip(plc, "Mc.Text", "MC-TEXT"));
+        }
+
+        [Fact]
+        public void TagsWithGaps_AreSlicedFromOneBatchRead()
+        {
+            Comm_MC comm = new Comm_MC("127.0.0.1", 5002) { LogHandler = Log.Debug };
+            PlcParam a = Tag("McGap", "A", "Int16", "D200");
+            PlcParam b = Tag("McGap", "B", "Int16", "D203");
+            PlcParam c = Tag("McGap", "C", "String", "D207", 2);
+            a.DataValue = (short)1;
+            b.DataValue = (short)-2;
+            c.DataValue = "xyz";
+            foreach (PlcParam tag in new[] { a, b, c })
+            {
+                Assert.True((bool)comm.Write(new List<PlcParam> { tag }));
+            }
+
+            var values = Read(comm, Tag("McGap", "C", "String", "D207", 2), Tag("McGap", "A", "Int16", "D200"), Tag("McGap", "B", "Int16", "D203"));
+            Assert.Equal((short)1, values["A"]);
+            Assert.Equal((short)-2, values["B"]);
+            Assert.Equal("xyz", values["C"]);
+        }
+
+        [Fact]
+        public void NoDevice_GivesFalseAndNull_WithoutHanging()
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            PlcBase plc = Create("McNone", DeviceBrand.Melsec, CommType.MC, "127.0.0.1:5099", Tag("McNone", "Short", "Int16", "D100"));
+            Assert.False(plc.WritePLC("McNone.Short", "1"));
+            Assert.False(plc.ReadPLC("McNone.Short", out _));
+            Assert.True(watch.ElapsedMilliseconds < 10000);
+        }
+    }
+}

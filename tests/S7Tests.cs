@@ -1,0 +1,83 @@
+using S7.Net;
+using System.Diagnostics;
+using Xunit;
+using static PRIRATIX.Device.PLC.Tests.TestPlc;
+
+namespace PRIRATIX.Device.PLC.Tests
+{
+    /// <summary>
+    /// The three S7 paths against the S7 device stand-in on 127.0.0.1:1102 (DB1 and DB2).
+    /// </summary>
+    public class S7Tests
+    {
+        private static PlcBase Create(string name, string ip, int db)
+        {
+            string d = "DB" + db + ".";
+            return TestPlc.Create(name, DeviceBrand.Siemens, CommType.S7Net, ip,
+                Tag(name, "Short", "Int16", d + "DBW0"),
+                Tag(name, "Long", "Int32", d + "DBD2", 2),
+                Tag(name, "Float", "Single", d + "DBD6", 2),
+                Tag(name, "Flag", "Boolean", d + "DBX10.3"),
+                Tag(name, "Text", "String", d + "DBB20", 10));
+        }
+
+        [Theory]
+        [InlineData("127.0.0.1:1102[v1.0]", 1, typeof(Comm_S7Net))]
+        [InlineData("127.0.0.1:1102[v2.0]", 2, typeof(Comm_S7Net_v2))]
+        public void WritePLC_ThenReadPLC_OnTheBatchedAndPooledPaths(string ip, int db, System.Type transport)
+        {
+            string name = "S7v" + db;
+            PlcBase plc = Create(name, ip, db);
+
+            Assert.Equal("-1234", RoundTrip(plc, name + ".Short", "-1234"));
+            Assert.Equal("-7654321", RoundTrip(plc, name + ".Long", "-7654321"));
+            Assert.Equal("1.5", RoundTrip(plc, name + ".Float", "1.5"));
+            Assert.Equal("True", RoundTrip(plc, name + ".Flag", "true"));
+            Assert.Equal("S7-Text", RoundTrip(plc, name + ".Text", "S7-Text"));
+            Assert.Equal("False", RoundTrip(plc, name + ".Flag", "false"));
+            Assert.Equal("-1234", RoundTrip(plc, name + ".Short", "-1234"));
+            Assert.IsType(transport, typeof(PlcBase).GetProperty("Comm", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(plc));
+        }
+
+        [Fact]
+        public void WritePLC_ThenReadPLC_OnTheRawPath()
+        {
+            PlcBase plc = TestPlc.Create("S7Raw", DeviceBrand.Siemens, CommType.S7Net, "localhost:1102", Tag("S7Raw", "Short", "Int16", "DB1.DBW100"), Tag("S7Raw", "Long", "Int32", "DB1.DBD102", 2));
+
+            Assert.Equal("-321", RoundTrip(plc, "S7Raw.Short", "-321"));
+            Assert.Equal("-7654321", RoundTrip(plc, "S7Raw.Long", "-7654321"));
+        }
+
+        [Fact]
+        public void AReadSpreadOverTwoHundredBytes_IsBatched()
+        {
+            PlcParam first = Tag("S7Wide", "First", "Int16", "DB1.DBW300");
+            PlcParam last = Tag("S7Wide", "Last", "Int16", "DB1.DBW510");
+            first.DataValue = (short)300;
+            last.DataValue = (short)510;
+            Comm_S7Net batched = new Comm_S7Net(CpuType.S71200, "127.0.0.1", 1102, 0, 0, 0, "1.0");
+            Assert.True((bool)batched.Write(new System.Collections.Generic.List<PlcParam> { first, last }));
+
+            Comm_S7Net_v2 pooled = new Comm_S7Net_v2(CpuType.S71200, "127.0.0.1", 1102, 0, 0, 0, "2.0", 2);
+            foreach (IPlcComm comm in new IPlcComm[] { batched, pooled })
+            {
+                var values = Read(comm, Tag("S7Wide", "First", "Int16", "DB1.DBW300"), Tag("S7Wide", "Last", "Int16", "DB1.DBW510"));
+                Assert.Equal((short)300, values["First"]);
+                Assert.Equal((short)510, values["Last"]);
+            }
+        }
+
+        [Fact]
+        public void NoDevice_GivesFalseAndNull_WithoutHanging()
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            foreach (string ip in new[] { "127.0.0.1:1199[v1.0]", "127.0.0.1:1199[v2.0]", "localhost:1199" })
+            {
+                PlcBase plc = TestPlc.Create("S7None" + ip.Replace(":", "").Replace(".", ""), DeviceBrand.Siemens, CommType.S7Net, ip, Tag("S7None", "Short", "Int16", "DB1.DBW0"));
+                Assert.False(plc.WritePLC("S7None.Short", "1"), ip);
+                Assert.False(plc.ReadPLC("S7None.Short", out _), ip);
+            }
+            Assert.True(watch.ElapsedMilliseconds < 30000);
+        }
+    }
+}
