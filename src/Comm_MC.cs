@@ -466,9 +466,16 @@ namespace PRIRATIX.Device.PLC
             else
             {
                 short[] values = value as short[];
+                // A tag of two or more words is decoded from all of its words, the inverse of
+                // ConvertToShort.
+                byte[] bytes = toByteArray(values);
+                if (dt == typeof(int)) return BitConverter.ToInt32(bytes, 0);
+                if (dt == typeof(uint)) return BitConverter.ToUInt32(bytes, 0);
+                if (dt == typeof(float)) return BitConverter.ToSingle(bytes, 0);
+                if (dt == typeof(double)) return BitConverter.ToDouble(bytes, 0);
                 short val = values[0];
-                // Convert.ChangeType range-checks the value. A negative short read as ushort or
-                // uint throws OverflowException.
+                // Convert.ChangeType range-checks the value. A negative short read as ushort
+                // throws OverflowException.
                 return Convert.ChangeType(val, dt);
             }
         }

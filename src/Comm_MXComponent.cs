@@ -95,8 +95,8 @@ namespace PRIRATIX.Device.PLC
                             // lowest address.
                             Array.Copy(lpdwBuffer, offset, lpdwBuffer1, 0, len);
 
-                            // The slice is a short[], and ChangeShortArrayType reads only its
-                            // first word for non-string types.
+                            // The slice is a short[]; ChangeShortArrayType decodes a tag of two
+                            // or more words from all of them.
                             ls[i].DataValue = ChangeShortArrayType(lpdwBuffer1, ls[i].DataType);
                         }
 
@@ -319,7 +319,8 @@ namespace PRIRATIX.Device.PLC
 
         /// <summary>
         /// A string is decoded from ushort[], two characters per word with the low byte first, and
-        /// NUL padding is removed. Any other type is built from the first word only.
+        /// NUL padding is removed. An int, uint, float or double is built from all of its words, low
+        /// word first; any other type from the first word only.
         /// </summary>
         private object ChangeShortArrayType(object value, string type)
         {
@@ -339,6 +340,11 @@ namespace PRIRATIX.Device.PLC
             else
             {
                 short[] tmp = value as short[];
+                byte[] bytes = toByteArray(tmp);
+                if (outType == typeof(int)) return BitConverter.ToInt32(bytes, 0);
+                if (outType == typeof(uint)) return BitConverter.ToUInt32(bytes, 0);
+                if (outType == typeof(float)) return BitConverter.ToSingle(bytes, 0);
+                if (outType == typeof(double)) return BitConverter.ToDouble(bytes, 0);
                 short tmp0 = tmp[0];
                 return Convert.ChangeType(tmp0, outType);
             }

@@ -348,7 +348,7 @@ namespace PRIRATIX.Device.PLC
                                     }
                                 }
                             }
-                            else if (addrList[i].DataType == typeof(int).FullName)
+                            else
                             {
                                 if (mode != 0)//小端模式下
                                 {
@@ -372,18 +372,18 @@ namespace PRIRATIX.Device.PLC
                                     value = bytes.ToArray();
                                 }
                                 // BitConverter reads the bytes in host order, so the mode and swap
-                                // transforms above decide how the register bytes are combined into
-                                // the 32-bit value.
-                                addrList[i].DataValue = BitConverter.ToInt32(value, 0);
-                            }
-                            else
-                            {
-                                //首先需要把byte换为Hex的string，再转化为16进制的整型，最后转换为对应的类型
-                                string hexStr = PlcHelper.Bin2Hex(value);
-                                // Other types are read as the big-endian hex of the raw bytes, and
-                                // that value is converted to the target type.
-                                int iValue = Convert.ToInt32(hexStr, 16);
-                                addrList[i].DataValue = PlcHelper.ChangeType(iValue, addrList[i].DataType);
+                                // transforms above undo those of Write, and each type is decoded
+                                // from the bytes ConvertToBytes gave it. A bool or byte fills one
+                                // register, so it is read as that register's Int16.
+                                string type = addrList[i].DataType;
+                                object data = BitConverter.ToInt16(value, 0);
+                                if (type == typeof(UInt16).FullName) data = BitConverter.ToUInt16(value, 0);
+                                if (type == typeof(char).FullName) data = BitConverter.ToChar(value, 0);
+                                if (type == typeof(int).FullName) data = BitConverter.ToInt32(value, 0);
+                                if (type == typeof(UInt32).FullName) data = BitConverter.ToUInt32(value, 0);
+                                if (type == typeof(float).FullName) data = BitConverter.ToSingle(value, 0);
+                                if (type == typeof(double).FullName) data = BitConverter.ToDouble(value, 0);
+                                addrList[i].DataValue = PlcHelper.ChangeType(data, type);
                             }
                         }
                     }

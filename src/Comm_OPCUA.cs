@@ -72,9 +72,10 @@ namespace PRIRATIX.Device.PLC
                     for (int i = 0; i < list.Count; i++)
                     {
                         object value = result[i].WrappedValue.Value;
-                        // Results are new PlcParam objects holding Name, FullName, DataType and
-                        // the value; Address and other fields of the input are not copied.
-                        PlcParam p = new PlcParam() { Name = list[i].Name, FullName = list[i].FullName, DataType = list[i].DataType, DataValue = value };
+                        // Results are new PlcParam objects holding Name, FullName, DataType,
+                        // Trigger and the value; Address and other fields of the input are not
+                        // copied.
+                        PlcParam p = new PlcParam() { Name = list[i].Name, FullName = list[i].FullName, DataType = list[i].DataType, Trigger = list[i].Trigger, DataValue = value };
                         lsResult.Add(p);
                     }
                     return lsResult;

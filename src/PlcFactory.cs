@@ -235,9 +235,9 @@ namespace PRIRATIX.Device.PLC
                                 short.TryParse(t2.Groups["slot"].Value, out var Slot);
                                 string ver = t2.Groups["ver"].Value;
                                 int.TryParse(t2.Groups["size"].Value, out var Size);
-                                // Only the exact version string "1.0" selects the first transport;
-                                // no version or any other version goes to the second.
-                                if (ver == "1.0")
+                                // Only the exact version string "2.0" selects the second transport;
+                                // no version or any other version goes to the first.
+                                if (ver != "2.0")
                                 {
                                     comm = new Comm_S7Net(cpuType, Ip, Port, Rack, Slot, Number, ver);
                                 }

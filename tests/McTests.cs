@@ -16,10 +16,12 @@ namespace PRIRATIX.Device.PLC.Tests
             PlcBase plc = Create("Mc", DeviceBrand.Melsec, CommType.MC, "127.0.0.1:5002",
                 Tag("Mc", "Short", "Int16", "D100"),
                 Tag("Mc", "Long", "Int32", "D101", 2),
+                Tag("Mc", "Real", "Single", "D103", 2),
                 Tag("Mc", "Text", "String", "D110", 4));
 
             Assert.Equal("-1234", RoundTrip(plc, "Mc.Short", "-1234"));
-            Assert.Equal("4321", RoundTrip(plc, "Mc.Long", "4321"));
+            Assert.Equal("123456", RoundTrip(plc, "Mc.Long", "123456"));
+            Assert.Equal("2.5", RoundTrip(plc, "Mc.Real", "2.5"));
             Assert.Equal("MC-TEXT", RoundTrip(plc, "Mc.Text", "MC-TEXT"));
         }
 

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Linq;
 using Xunit;
 using static PRIRATIX.Device.PLC.Tests.TestPlc;
 
@@ -44,12 +45,16 @@ namespace PRIRATIX.Device.PLC.Tests
             for (int i = 0; i < urls.Length; i++)
             {
                 string address = (43000 + i * 10).ToString();
-                PlcParam value = Tag("Opt", "Value", "Int32", address, 2);
-                value.DataValue = 0x01020304;
+                PlcParam[] tags = { Tag("Opt", "Value", "Int32", address, 2), Tag("Opt", "Word", "Int16", (43002 + i * 10).ToString()), Tag("Opt", "Real", "Single", (43003 + i * 10).ToString(), 2) };
+                tags[0].DataValue = 0x01020304;
+                tags[1].DataValue = (short)-77;
+                tags[2].DataValue = 1.5f;
                 Comm_ModbusTCP comm = Comm(urls[i]);
 
-                Assert.True((bool)comm.Write(new System.Collections.Generic.List<PlcParam> { value }), urls[i]);
-                Assert.Equal(0x01020304, Read(comm, Tag("Opt", "Value", "Int32", address, 2))["Value"]);
+                Assert.True((bool)comm.Write(tags.ToList()), urls[i]);
+                System.Array.ForEach(tags, t => t.DataValue = null);
+                var values = Read(comm, tags);
+                Assert.Equal(new object[] { 0x01020304, (short)-77, 1.5f }, new[] { values["Value"], values["Word"], values["Real"] });
                 var words = Read(raw, Tag("Opt", "Hi", "UInt16", address), Tag("Opt", "Lo", "UInt16", (43001 + i * 10).ToString()));
                 Assert.Equal(layouts[i], new[] { (ushort)words["Hi"], (ushort)words["Lo"] });
             }

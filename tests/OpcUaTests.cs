@@ -14,8 +14,9 @@ namespace PRIRATIX.Device.PLC.Tests
             foreach (DeviceBrand brand in new[] { DeviceBrand.OPCUAPLC, DeviceBrand.Siemens })
             {
                 string name = "Ua" + brand;
-                PlcBase plc = Create(name, brand, CommType.OPCUA, "opc.tcp://127.0.0.1:4840",
-                    Tag(name, "Count", "Int32", "ns=2;s=" + name + ".Count"),
+                PlcParam count = Tag(name, "Count", "Int32", "ns=2;s=" + name + ".Count");
+                count.Trigger = true;
+                PlcBase plc = Create(name, brand, CommType.OPCUA, "opc.tcp://127.0.0.1:4840", count,
                     Tag(name, "Speed", "Double", "ns=2;s=" + name + ".Speed"),
                     Tag(name, "Code", "String", "ns=2;s=" + name + ".Code"));
 
@@ -23,7 +24,7 @@ namespace PRIRATIX.Device.PLC.Tests
                 Assert.Equal("2.5", RoundTrip(plc, name + ".Speed", "2.5"));
                 Assert.Equal("UA", RoundTrip(plc, name + ".Code", "UA"));
                 Assert.True(plc.Run());
-                Assert.True(WaitFor(() => Redis(plc, name + ".Count") == "42" && Redis(plc, name + ".Speed") == "2.5" && Redis(plc, name + ".Code") == "UA"));
+                Assert.True(WaitFor(() => Redis(plc, name + ".Count") == "42" && Redis(plc, name + ".Speed") == "2.5" && Redis(plc, name + ".Code") == "UA" && Redis(plc, name + ".Count_LAST") == "0"));
                 Assert.True(plc.Stop());
             }
         }

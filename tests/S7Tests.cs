@@ -39,10 +39,12 @@ namespace PRIRATIX.Device.PLC.Tests
             Assert.IsType(transport, typeof(PlcBase).GetProperty("Comm", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(plc));
         }
 
-        [Fact]
-        public void WritePLC_ThenReadPLC_OnTheRawPath()
+        [Theory]
+        [InlineData("localhost:1102")]
+        [InlineData("127.0.0.1:1102")]
+        public void WritePLC_ThenReadPLC_OnTheRawPath(string ip)
         {
-            PlcBase plc = TestPlc.Create("S7Raw", DeviceBrand.Siemens, CommType.S7Net, "localhost:1102", Tag("S7Raw", "Short", "Int16", "DB1.DBW100"), Tag("S7Raw", "Long", "Int32", "DB1.DBD102", 2));
+            PlcBase plc = TestPlc.Create("S7Raw", DeviceBrand.Siemens, CommType.S7Net, ip, Tag("S7Raw", "Short", "Int16", "DB1.DBW100"), Tag("S7Raw", "Long", "Int32", "DB1.DBD102", 2));
 
             Assert.Equal("-321", RoundTrip(plc, "S7Raw.Short", "-321"));
             Assert.Equal("-7654321", RoundTrip(plc, "S7Raw.Long", "-7654321"));

@@ -7,6 +7,9 @@ const server = new snap7.S7Server();
 server.SetParam(server.LocalPort, port);
 server.RegisterArea(server.srvAreaDB, 1, Buffer.alloc(512));
 server.RegisterArea(server.srvAreaDB, 2, Buffer.alloc(512));
+// Held by the global object: once nothing refers to the server, garbage collection stops it and
+// node exits.
+global.server = server;
 server.StartTo("127.0.0.1", (err) => {
     if (err) {
         console.error(server.ErrorText(err));
