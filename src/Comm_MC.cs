@@ -130,38 +130,41 @@ namespace PRIRATIX.Device.PLC
                         logBuilder.Append("\r\n[" + dateTime.ToString("yyyy-MM-dd HH:mm:ss.fff") + "]")
                             .Append($"szDevice={szDevice},iSize={iSize},isConnected={isConnected}");
 
-                        if (!isConnected)
+                        // The reconnect and the read run under the locker lock that Write uses,
+                        // so a read never disposes or shares the client in use by a write.
+                        lock (locker)
                         {
-                            // The read runs outside the locker lock that Write uses, so a read and
-                            // a write can reconnect at the same time.
-                            bool flag = Connect(); //尝试重连
-                            if (!flag)
+                            if (!isConnected)
                             {
+                                bool flag = Connect(); //尝试重连
+                                if (!flag)
+                                {
+                                    DateTime dateTime2 = DateTime.Now;
+                                    logBuilder.Append("\r\n[" + dateTime2.ToString("yyyy-MM-dd HH:mm:ss.fff") + "]" + "连接失败");
+                                    logBuilder.Append("\r\n" + (dateTime2 - dateTime).TotalMilliseconds + " ms");
+                                    this.LogHandler?.Invoke(logBuilder.ToString());
+                                    return null;
+                                }
+                            }
+
+                            try
+                            {
+                                // The cast to ushort caps the span at 65535 words. One request
+                                // fetches every register between the lowest and highest address,
+                                // including the gaps.
+                                value = plc.BatchRead<short>(Prefix.D, start.ToString(), (ushort)sum);
+                            }
+                            catch (Exception ex)
+                            {
+                                // Dropping the connection forces a fresh client on the next call
+                                // instead of reusing one that may be broken.
+                                DisConnect();
                                 DateTime dateTime2 = DateTime.Now;
-                                logBuilder.Append("\r\n[" + dateTime2.ToString("yyyy-MM-dd HH:mm:ss.fff") + "]" + "连接失败");
+                                logBuilder.Append("\r\n[" + dateTime2.ToString("yyyy-MM-dd HH:mm:ss.fff") + $"]读取异常:{ex.Message}");
                                 logBuilder.Append("\r\n" + (dateTime2 - dateTime).TotalMilliseconds + " ms");
                                 this.LogHandler?.Invoke(logBuilder.ToString());
                                 return null;
                             }
-                        }
-
-                        try
-                        {
-                            // The cast to ushort caps the span at 65535 words. One request fetches
-                            // every register between the lowest and highest address, including the
-                            // gaps.
-                            value = plc.BatchRead<short>(Prefix.D, start.ToString(), (ushort)sum);
-                        }
-                        catch (Exception ex)
-                        {
-                            // Dropping the connection forces a fresh client on the next call
-                            // instead of reusing one that may be broken.
-                            DisConnect();
-                            DateTime dateTime2 = DateTime.Now;
-                            logBuilder.Append("\r\n[" + dateTime2.ToString("yyyy-MM-dd HH:mm:ss.fff") + $"]读取异常:{ex.Message}");
-                            logBuilder.Append("\r\n" + (dateTime2 - dateTime).TotalMilliseconds + " ms");
-                            this.LogHandler?.Invoke(logBuilder.ToString());
-                            return null;
                         }
 
                         var dataArray = new byte[sum * 2];
@@ -211,10 +214,11 @@ namespace PRIRATIX.Device.PLC
                         int start = int.MaxValue;
                         int end = int.MinValue;
                         List<short> _list = new List<short>();
+                        // Entries that sit next to each other in D memory, each one's words right
+                        // after the previous one's, share a block; a gap starts a new block, and
+                        // each block is written at its own address.
+                        List<KeyValuePair<int, List<short>>> blocks = new List<KeyValuePair<int, List<short>>>();
 
-                        // Every entry's words are appended in address order, with no gaps. The
-                        // write is correct only if the entries sit next to each other in D memory,
-                        // each entry's Length words after the previous one.
                         list.ForEach(t =>
                         {
                             if (Int32.TryParse(t.Address.Replace("D", ""), out int index))
@@ -226,6 +230,12 @@ namespace PRIRATIX.Device.PLC
                                 // then throws, and the outer catch returns false.
                                 short[] data1 = ConvertToShort(t);
                                 _list.AddRange(data1);
+                                KeyValuePair<int, List<short>> block = blocks.LastOrDefault();
+                                if (block.Value == null || block.Key + block.Value.Count != index)
+                                {
+                                    blocks.Add(block = new KeyValuePair<int, List<short>>(index, new List<short>()));
+                                }
+                                block.Value.AddRange(data1);
                             }
                         });
                         string szDevice = $"D{start}";
@@ -259,7 +269,10 @@ namespace PRIRATIX.Device.PLC
                             {
                                 // The returned array replaces value and is only logged as the
                                 // result.
-                                value = plc.BatchWrite<short>(Prefix.D, start.ToString(), value);
+                                foreach (KeyValuePair<int, List<short>> block in blocks)
+                                {
+                                    value = plc.BatchWrite<short>(Prefix.D, block.Key.ToString(), block.Value.ToArray());
+                                }
                             }
                             catch (Exception ex)
                             {
@@ -323,9 +336,8 @@ namespace PRIRATIX.Device.PLC
             if (p.DataType == typeof(bool).FullName)
             {
                 bool val = Convert.ToBoolean(p.DataValue);
-                // A bool or byte gives a single byte. valueByte.Length / 2 is then 0, so these
-                // types produce an empty array and nothing is written for them.
-                valueByte = BitConverter.GetBytes(val);
+                // A bool is widened to 16 bits so that it fills a whole word, as a byte is.
+                valueByte = BitConverter.GetBytes(Convert.ToInt16(val));
             }
             if (p.DataType == typeof(byte).FullName)
             {
@@ -473,9 +485,10 @@ namespace PRIRATIX.Device.PLC
                 if (dt == typeof(uint)) return BitConverter.ToUInt32(bytes, 0);
                 if (dt == typeof(float)) return BitConverter.ToSingle(bytes, 0);
                 if (dt == typeof(double)) return BitConverter.ToDouble(bytes, 0);
+                if (dt == typeof(ushort)) return BitConverter.ToUInt16(bytes, 0);
                 short val = values[0];
-                // Convert.ChangeType range-checks the value. A negative short read as ushort
-                // throws OverflowException.
+                // Convert.ChangeType range-checks the value, so a ushort is taken from the word's
+                // bytes above.
                 return Convert.ChangeType(val, dt);
             }
         }

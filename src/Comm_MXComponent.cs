@@ -9,8 +9,8 @@ using System.Text;
 namespace PRIRATIX.Device.PLC
 {
     /// <summary>
-    /// Adapter over the MX Component COM driver; a parameter list is moved as one contiguous block
-    /// of D registers per call.
+    /// Adapter over the MX Component COM driver; a parameter list is read as one contiguous block
+    /// of D registers per call, and written as one block per run of adjacent parameters.
     /// </summary>
     public class Comm_MXComponent : IPlcComm, IDisposable
     {
@@ -75,8 +75,13 @@ namespace PRIRATIX.Device.PLC
                     DateTime dt11 = DateTime.Now;
                     sblog.Append("\r\n[").Append( dt11.ToString("yyyy-MM-dd HH:mm:ss.fff") ).Append("]szDevice=").Append(szDevice).Append(",iSize=").Append(iSize);
                     // The driver fills the array in place from its first element, so the buffer
-                    // must already hold iSize words.
-                    int result = mx.ReadDeviceBlock2(szDevice, iSize, out lpdwBuffer[0]);
+                    // must already hold iSize words. Calls into the driver take the lock Write
+                    // uses, so a read and a write never share the connection at once.
+                    int result;
+                    lock (locker)
+                    {
+                        result = mx.ReadDeviceBlock2(szDevice, iSize, out lpdwBuffer[0]);
+                    }
                     DateTime dt22 = DateTime.Now;
                     sblog.Append("\r\n[" ).Append( dt22.ToString("yyyy-MM-dd HH:mm:ss.fff") ).Append("]").Append(result);
                     sblog.Append("\r\n" ).Append((dt22 - dt11).TotalMilliseconds).Append(" ms");
@@ -105,7 +110,11 @@ namespace PRIRATIX.Device.PLC
                     else if (result == -268435452) { //连接断开
                         DateTime dt1 = DateTime.Now;
                         sblog.Append("\r\n[").Append(dt1.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append("]Open");
-                        int open = mx.Open();
+                        int open;
+                        lock (locker)
+                        {
+                            open = mx.Open();
+                        }
                         DateTime dt2 = DateTime.Now;
                         sblog.Append("\r\n[").Append(dt2.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append("]").Append(open);
                         sblog.Append("\r\n").Append((dt2 - dt1).TotalMilliseconds).Append(" ms");
@@ -134,6 +143,9 @@ namespace PRIRATIX.Device.PLC
                 {
                     int start = int.MaxValue, end = int.MinValue;
                     List<short> pbuffer = new List<short>();
+                    // Parameters whose words follow each other in D memory share a block; a gap
+                    // starts a new block, and each block is written at its own address.
+                    List<KeyValuePair<int, List<short>>> blocks = new List<KeyValuePair<int, List<short>>>();
                     //参数个数
                     ls.ForEach(t => {
                         int index;
@@ -144,6 +156,12 @@ namespace PRIRATIX.Device.PLC
 
                             short[] sbuffer = ConvertToShort(t); 
                             pbuffer.AddRange(sbuffer);
+                            KeyValuePair<int, List<short>> block = blocks.LastOrDefault();
+                            if (block.Value == null || block.Key + block.Value.Count != index)
+                            {
+                                blocks.Add(block = new KeyValuePair<int, List<short>>(index, new List<short>()));
+                            }
+                            block.Value.AddRange(sbuffer);
 
                         }
                     });
@@ -159,7 +177,16 @@ namespace PRIRATIX.Device.PLC
 
                         DateTime dt11 = DateTime.Now;
                         sblog.Append("\r\n[").Append(dt11.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append("]szDevice=").Append(szDevice).Append(",iSize=").Append(iSize).Append(",Data=").Append(String.Join("-", lpdwBuffer));
-                        int result = mx.WriteDeviceBlock2(szDevice, iSize, ref lpdwBuffer[0]);
+                        int result = 0;
+                        foreach (KeyValuePair<int, List<short>> block in blocks)
+                        {
+                            short[] blockBuffer = block.Value.ToArray();
+                            result = mx.WriteDeviceBlock2("D" + block.Key, blockBuffer.Length, ref blockBuffer[0]);
+                            if (result != 0)
+                            {
+                                break;
+                            }
+                        }
 
                         DateTime dt22 = DateTime.Now;
                         sblog.Append("\r\n[").Append(dt22.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append("]result=").Append(result);
@@ -211,8 +238,8 @@ namespace PRIRATIX.Device.PLC
         }
         /// <summary>
         /// Converts one value to 16-bit words with BitConverter, which keeps the machine's byte
-        /// order. A bool or char fills one word, an int or float two, and a double four; an unknown
-        /// type gives null.
+        /// order. A bool, byte or char fills one word, an int or float two, and a double four; an
+        /// unknown type gives null.
         /// </summary>
         private short[] ConvertToShort(PlcParam p)
         {
@@ -220,7 +247,7 @@ namespace PRIRATIX.Device.PLC
             if (p.DataType == typeof(bool).FullName)
             {
                 var v = Convert.ToBoolean(p.DataValue);
-                dbuffer = BitConverter.GetBytes(v);
+                dbuffer = BitConverter.GetBytes(Convert.ToInt16(v));
             }
             if (p.DataType == typeof(byte).FullName)
             {
@@ -320,7 +347,8 @@ namespace PRIRATIX.Device.PLC
         /// <summary>
         /// A string is decoded from ushort[], two characters per word with the low byte first, and
         /// NUL padding is removed. An int, uint, float or double is built from all of its words, low
-        /// word first; any other type from the first word only.
+        /// word first, and a ushort from the bytes of its word; any other type from the first word
+        /// only.
         /// </summary>
         private object ChangeShortArrayType(object value, string type)
         {
@@ -345,6 +373,7 @@ namespace PRIRATIX.Device.PLC
                 if (outType == typeof(uint)) return BitConverter.ToUInt32(bytes, 0);
                 if (outType == typeof(float)) return BitConverter.ToSingle(bytes, 0);
                 if (outType == typeof(double)) return BitConverter.ToDouble(bytes, 0);
+                if (outType == typeof(ushort)) return BitConverter.ToUInt16(bytes, 0);
                 short tmp0 = tmp[0];
                 return Convert.ChangeType(tmp0, outType);
             }

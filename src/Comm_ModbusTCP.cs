@@ -82,10 +82,13 @@ namespace PRIRATIX.Device.PLC
                 cStr.AppendFormat("\r\n[{0}]\r\n[{1}]断开连接", _server, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"));
                 if (_tcpClient != null)
                 {
-                    // The socket is shut down before it is closed so both directions end before
-                    // the client is disposed. The client is then set to null so IsOnline reports
-                    // offline afterwards.
-                    _tcpClient.Client.Shutdown(SocketShutdown.Both);
+                    // A connected socket is shut down before it is closed so both directions end
+                    // before the client is disposed; one whose connect failed is only closed. The
+                    // client is then set to null so IsOnline reports offline afterwards.
+                    if (_tcpClient.Connected)
+                    {
+                        _tcpClient.Client.Shutdown(SocketShutdown.Both);
+                    }
                     _tcpClient.Client.Close();
                     _tcpClient.Close();
                     _tcpClient.Dispose();
@@ -409,9 +412,10 @@ namespace PRIRATIX.Device.PLC
         }
 
         /// <summary>
-        /// All tags are packed one after another in list order into a single write of function
-        /// 0x10. The returned bool reflects whether the echo matched the start address and the
-        /// register count.
+        /// Tags that follow each other in address order, each filling its own Length, are packed
+        /// into a single write of function 0x10; any other list is written one tag at a time. The
+        /// returned bool reflects whether the echo matched the start address and the register
+        /// count.
         /// </summary>
         public object Write(object obj)
         {
@@ -424,10 +428,15 @@ namespace PRIRATIX.Device.PLC
                     int start = int.MaxValue;
                     int end = int.MinValue;
                     int endNum = 1;
+                    // next is the address right after the previous tag's Length. packed stays true
+                    // while each tag starts there and its bytes fill exactly its Length.
+                    int next = int.MinValue;
+                    bool packed = true;
                     List<byte> list = new List<byte>();
                     plcList.ForEach(t =>
                     {
                         int addr = int.Parse(t.Address);
+                        packed &= next == int.MinValue || addr == next;
                         start = start <= addr ? start : addr;
                         if (end < addr)
                         {
@@ -491,9 +500,18 @@ namespace PRIRATIX.Device.PLC
                                 }
                             }
                         }
+                        next = addr + t.Length;
+                        packed &= list.Count == (next - start) * 2;
                     });
 
                     int size = end - start + endNum;
+                    // Tags with gaps between them, out of address order, or not filling their
+                    // Length are written one by one, so each lands at its own address and the
+                    // registers between them keep their values.
+                    if (!packed && plcList.Count > 1)
+                    {
+                        return plcList.All(t => (bool)Write(new List<PlcParam> { t }));
+                    }
                     // The payload is always size * 2 bytes. Data that is too short is padded with
                     // zeros, and data that is too long is cut to the address span.
                     byte[] write = new byte[size * 2];//必须以16位写入
@@ -592,18 +610,35 @@ namespace PRIRATIX.Device.PLC
                     _stream.Write(sndbyt, 0, sndbyt.Length);
                     //数据返回
                     int time = Timeout;
+                    int got = 0;
                     // The stream is checked every 100 ms until Timeout runs out. If nothing
                     // arrives, recvByt stays null and the check methods report a length error.
+                    // A reply may come in several segments: bytes are gathered until the frame
+                    // is whole, its size taken from the length field once the 6-byte header is in.
                     while (time > 0)
                     {
                         if (_stream.DataAvailable)
                         {
-                            recvByt = new byte[recvLen];
-                            _stream.Read(recvByt, 0, recvLen);
-                            break;
+                            recvByt = recvByt ?? new byte[Math.Max(recvLen, 6)];
+                            got += _stream.Read(recvByt, got, recvByt.Length - got);
+                            if (got >= 6)
+                            {
+                                Array.Resize(ref recvByt, 6 + (recvByt[4] << 8) + recvByt[5]);
+                            }
+                            if (got >= recvByt.Length)
+                            {
+                                break;
+                            }
+                            continue;
                         }
                         Thread.Sleep(100);
                         time -= 100;
+                    }
+                    // A frame still incomplete at the timeout keeps only the bytes that came, so
+                    // the checks reject it instead of reading zeros as data.
+                    if (recvByt != null && got < recvByt.Length)
+                    {
+                        Array.Resize(ref recvByt, got);
                     }
                     cStr.AppendFormat("[{0}]接收响应:{1}\r\n", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), recvByt == null ? "" : string.Join(" ", recvByt));
                     return recvByt;
@@ -812,7 +847,8 @@ namespace PRIRATIX.Device.PLC
             if (p.DataType == typeof(bool).FullName)
             {
                 bool temp = Convert.ToBoolean(p.DataValue);
-                b = BitConverter.GetBytes(temp);
+                // A bool is widened to 16 bits so that it fills a whole register, like a byte.
+                b = BitConverter.GetBytes(Convert.ToInt16(temp));
             }
             if (p.DataType == typeof(byte).FullName)
             {

@@ -57,6 +57,10 @@ namespace PRIRATIX.Device.PLC
                     pobjGroup1List[name] = null;
                 }
             }
+            // The groups are gone with the server, so a second DisConnect, or Dispose after
+            // one, has none left to remove.
+            groupIdList.Clear();
+            pobjGroup1List.Clear();
             if (opc != null)
             {
                 Marshal.ReleaseComObject(opc);
@@ -106,7 +110,9 @@ namespace PRIRATIX.Device.PLC
                             }
                             else
                             {
-                                // A single failed item makes the whole read return null.
+                                // A single failed item makes the whole read return null, after the
+                                // group object is released.
+                                Marshal.ReleaseComObject(objMgt);
                                 return null;
                             }
                         }
@@ -166,9 +172,6 @@ namespace PRIRATIX.Device.PLC
                             //对出现的错误进行判断
                             if (pErr[i] != 0)
                             {
-                                // Resetting the pointer means the finally block skips freeing the
-                                // error array that was returned.
-                                errors = new IntPtr();
                                 result = false;
                             }
                         }
@@ -213,7 +216,7 @@ namespace PRIRATIX.Device.PLC
                 // stored in groupIdList, and DisConnect later passes it to RemoveGroup.
                 opc.AddGroup(
                     groupName,//组名
-                    0, //是否激活
+                    bActive, //是否激活
                     updateRate,//刷新周期
                     group++,//客户端组ID
                     hTime.AddrOfPinnedObject(),//与客户端进行通讯使用的时区为本地时区
@@ -327,7 +330,7 @@ namespace PRIRATIX.Device.PLC
 
         /// <summary>
         /// Reads by a group name and an explicit array of handles. A failed item leaves its slot in
-        /// result untouched and marks the whole call false.
+        /// result untouched and marks the whole call false; the items after it are still read.
         /// </summary>
         private bool Read(string groupName, int[] itemID, object[] result)
         {
@@ -352,13 +355,14 @@ namespace PRIRATIX.Device.PLC
                         if (pErr[i] == 0)
                         {
                             opcItems[i] = (OpcRcw.Da.OPCITEMSTATE)Marshal.PtrToStructure(pos, typeof(OpcRcw.Da.OPCITEMSTATE));
-                            pos = new IntPtr(pos.ToInt32() + Marshal.SizeOf(typeof(OpcRcw.Da.OPCITEMSTATE)));
                             result[i] = opcItems[i].vDataValue;
                         }
                         else
                         {
                             isSuccess = false;
                         }
+                        // The server returns one state per item, a failed one included.
+                        pos = new IntPtr(pos.ToInt32() + Marshal.SizeOf(typeof(OpcRcw.Da.OPCITEMSTATE)));
                     }
                     if (objMgt != null)
                     {
@@ -406,7 +410,6 @@ namespace PRIRATIX.Device.PLC
                         //对出现的错误进行判断
                         if (pErr[i] != 0)
                         {
-                            errors = new IntPtr();
                             result = false;
                         }
                     }

@@ -168,7 +168,8 @@ namespace PRIRATIX.Device.PLC
                                 // batchStart 0, an item at 150 with 60 bytes gives currEnd 210.
                                 // That is over 200, so the batch closed so far (0 up to the
                                 // previous item's end) is stored and a new batch starts at 150.
-                                if (currEnd - batchStart > 200)//200Îª²éÑ¯Ö¸ÁîµÄÏÞÖÆ
+                                // An item that opens its batch stays in it, however long.
+                                if (currEnd - batchStart > 200 && iStart != batchStart)//200Îª²éÑ¯Ö¸ÁîµÄÏÞÖÆ
                                 {
                                     batches.Add(new ReadBatch { Start = batchStart, Num = batchEnd - batchStart });
                                     lastBatchStart = batchStart;
@@ -735,21 +736,19 @@ namespace PRIRATIX.Device.PLC
                     numBytes -= size;
                     start += size;
                 }
-                catch (PlcException ex)
+                catch (PlcException)
                 {
-                    if (ex.ErrorCode == ErrorCode.ReadData)
-                    {
-                        return null;
-                    }
+                    // Any controller error fails the read; retrying the same chunk under the lock
+                    // would block every other caller for as long as the error lasts.
+                    return null;
                 }
             }
             return ret;
         }
 
         /// <summary>
-        /// Writes in chunks of at most 200 bytes, consuming the list as it goes. Returns false on a
-        /// WriteData error and retries the same chunk on any other PlcException. The caller's list
-        /// is emptied.
+        /// Writes in chunks of at most 200 bytes, consuming the list as it goes. Returns false on any
+        /// PlcException. The caller's list is emptied.
         /// </summary>
         private bool WriteMultipleBytes(List<byte> bytes, int db, int startByteAdr = 0)
         {
@@ -769,12 +768,9 @@ namespace PRIRATIX.Device.PLC
                     numBytes -= size;
                     start += size;
                 }
-                catch (PlcException ex)
+                catch (PlcException)
                 {
-                    if (ex.ErrorCode == ErrorCode.WriteData)
-                    {
-                        return false;
-                    }
+                    return false;
                 }
             }
             return true;

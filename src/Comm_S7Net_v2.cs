@@ -96,9 +96,10 @@ namespace PRIRATIX.Device.PLC
                             // read and decoded separately.
                             var groups = list.GroupBy(t => t.Address.Split('.')[0]);
 
-                            List<ReadBatch> batches = new List<ReadBatch>();
                             foreach (var groupItem in groups)
                             {
+                                // Each data block gets its own batches.
+                                List<ReadBatch> batches = new List<ReadBatch>();
                                 int.TryParse(groupItem.Key.Replace("DB", ""), out int iDb);
 
                                 // int.Parse throws on an address the pattern rejects, and the
@@ -144,7 +145,8 @@ namespace PRIRATIX.Device.PLC
 
                                     var end = startAdr + numBytes;
                                     // 当地址的长度 > 200时，生成新的批次读取
-                                    if (end - n > 200)
+                                    // An entry that opens its batch stays in it, however long.
+                                    if (end - n > 200 && startAdr != n)
                                     {
                                         //生成批次
                                         batches.Add(new ReadBatch
@@ -391,18 +393,15 @@ namespace PRIRATIX.Device.PLC
 
                     bs.AddRange(data);
 
-                    // A PlcException other than ReadData does not advance the address, so the loop
-                    // retries the same chunk with a new connection.
                     numBytes -= readByteLimit;
                     startAdr += readByteLimit;
                 }
-                catch (PlcException e)
+                catch (PlcException)
                 {
                     //读取数据异常
-                    if (e.ErrorCode == ErrorCode.ReadData)
-                    {
-                        return null;
-                    }
+                    // Any controller error fails the read; retrying the same chunk under the
+                    // operation lock would hang the read for as long as the error lasts.
+                    return null;
                 }
                 finally
                 {
@@ -643,6 +642,9 @@ namespace PRIRATIX.Device.PLC
                         }
                         else
                         {
+                            // An open that did not finish in time is closed, so it leaves no
+                            // socket behind.
+                            plc.Close();
                             return null;
                         }
                             

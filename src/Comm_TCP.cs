@@ -34,6 +34,9 @@ namespace PRIRATIX.Device.PLC
 
         public bool Connect()
         {
+            // A client left from a dropped link or a failed connect is closed before it is
+            // replaced.
+            socket?.Close();
             socket = new TcpClient();
             socket.SendTimeout = Timeout;
             socket.ReceiveTimeout = Timeout;
@@ -44,7 +47,8 @@ namespace PRIRATIX.Device.PLC
 
         public bool DisConnect()
         {
-            if (socket != null && socket.Connected)
+            // Closed even when the peer has already dropped the link, so the handle is released.
+            if (socket != null)
             {
                 socket.Close();
             }
@@ -68,7 +72,8 @@ namespace PRIRATIX.Device.PLC
                 if (socket.Available > 0)
                 {
                     byte[] lens = new byte[this.socket.Available];
-                    stream.Read(lens, 0, this.socket.Available);
+                    // Bytes that arrive after the buffer is sized wait for the next call.
+                    stream.Read(lens, 0, lens.Length);
                     stream.Flush();
                     return lens;
                 }

@@ -93,10 +93,11 @@ namespace PRIRATIX.Device.PLC
 
         public bool DisConnect()
         {
+            // A datagram socket has no connection to end: Disconnect is not supported for it and
+            // would throw before Close, so it is only shut down and closed.
             if (socket != null)
             {
                 socket.Shutdown(SocketShutdown.Both);
-                socket.Disconnect(true);
                 socket.Close();
             }
             return true;

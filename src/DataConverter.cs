@@ -26,10 +26,17 @@ namespace PRIRATIX.Device.PLC
                 var success = (Boolean)tryMethod.Invoke(null, parameters);
                 if (success) return (T)parameters[1];
 
-                // A failed TryParse returns defaultValue, but a failed ChangeType below throws.
+                // A failed TryParse returns defaultValue, and so does a failed ChangeType below.
                 return defaultValue;
             }
-            return (T)Convert.ChangeType(obj, typeof(T));
+            try
+            {
+                return (T)Convert.ChangeType(obj, typeof(T));
+            }
+            catch (Exception)
+            {
+                return defaultValue;
+            }
         }
     }
 }

@@ -103,6 +103,16 @@ namespace PRIRATIX.Device.PLC
             if (disposing)
             {
                 handle.Dispose();
+                // The loop and the timed writers see WaitStop on their next pass and end, so none
+                // of them goes on against the disposed driver.
+                lock (locker)
+                {
+                    HandleState = HandleState == PlcRunState.Stoped ? HandleState : PlcRunState.WaitStop;
+                    for (int i = 0; i < AutoWriteState.Count; i++)
+                    {
+                        AutoWriteState[i] = AutoWriteState[i] == PlcRunState.Stoped ? AutoWriteState[i] : PlcRunState.WaitStop;
+                    }
+                }
                 if (Comm != null)
                 {
                     Comm.Dispose();
@@ -277,7 +287,7 @@ namespace PRIRATIX.Device.PLC
                             logEntity += "\r\n[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "]" + "队列已空,未停止自动写入";
                         }
                     }
-                    logEntity += string.Format("\r\n[{0}]有{1}条数据未处理", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"), groups.Count);
+                    logEntity += string.Format("\r\n[{0}]有{1}条数据未处理", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"), groups?.Count ?? 0);
                     Thread.Sleep(500);
                 }
                 // Set only after the queue has drained. HandleData sees WaitStop on its next pass,
@@ -395,7 +405,8 @@ namespace PRIRATIX.Device.PLC
                 {
                     return false;
                 }
-                List<PlcParam> param2 = new List<PlcParam>() { param};
+                // The driver fills in a copy, so Config.ParamList keeps no read value.
+                List<PlcParam> param2 = new List<PlcParam>() { this.DeepCopy<PlcParam>(param) };
                 List<PlcParam> result = Comm.Read(param2) as List<PlcParam>;
                 if (result != null && result.Count > 0)
                 {

@@ -30,11 +30,11 @@ namespace PRIRATIX.Device.PLC
                     {
                         if (dic.ContainsKey(id))
                         {
-                            // Change detection compares serialized text, so any difference in
-                            // formatting, key order or whitespace from how Newtonsoft writes the
-                            // config counts as a change and recreates the connection.
+                            // Change detection compares both configs as Newtonsoft writes them, so
+                            // only a changed value recreates the connection; formatting, key order
+                            // or whitespace of the text do not.
                             string config2 = JsonConvert.SerializeObject(dic[id].Config);
-                            if (config2 != configJson)
+                            if (config2 != JsonConvert.SerializeObject(config))
                             {
                                 // The old instance is disposed before removal so its connection is
                                 // closed before a new one opens to the same controller.
@@ -80,12 +80,12 @@ namespace PRIRATIX.Device.PLC
                                 }
                             }
                         }
-                    }
-                    // This read is outside the lock, so another thread may replace the entry
-                    // between the check and the return.
-                    if (dic.ContainsKey(id))
-                    {
-                        return dic[id];
+                        // Read under the same lock, so no other caller replaces the entry between
+                        // the check and the return.
+                        if (dic.ContainsKey(id))
+                        {
+                            return dic[id];
+                        }
                     }
                 }
             }
@@ -115,10 +115,10 @@ namespace PRIRATIX.Device.PLC
                         if (dic.ContainsKey(id))
                         {
                             string config2 = JsonConvert.SerializeObject(dic[id].Config);
-                            // The file text, including its indentation, is compared with
-                            // re-serialized JSON, so a pretty-printed file never matches and the
-                            // connection is rebuilt on every call.
-                            if (config2 != configJson)
+                            // The file's config is compared as Newtonsoft writes it, so its
+                            // indentation does not count as a change. An instance built from
+                            // another source is rebuilt, so ConfigFilePath is this file.
+                            if (config2 != JsonConvert.SerializeObject(config) || dic[id].ConfigFilePath != configPath)
                             {
                                 dic[id].Dispose();
                                 dic.Remove(id);
@@ -160,10 +160,10 @@ namespace PRIRATIX.Device.PLC
                                 }
                             }
                         }
-                    }
-                    if (dic.ContainsKey(id))
-                    {
-                        return dic[id];
+                        if (dic.ContainsKey(id))
+                        {
+                            return dic[id];
+                        }
                     }
                 }
             }

@@ -17,7 +17,7 @@ namespace PRIRATIX.Device.PLC
         {
             // X4 pads to at least four digits, e.g. 4660 becomes "1234" and Dec2HexLH returns
             // "3412"; a value above 0xFFFF gives more digits and only the first four are swapped.
-            var hex = Convert.ToInt64(dec).ToString("X4");
+            var hex = Dec2HexHL(dec);
             var hex1 = hex.Substring(0, 2);
             var hex2 = hex.Substring(2, 2);
             var result = hex2 + hex1;
@@ -31,7 +31,9 @@ namespace PRIRATIX.Device.PLC
         /// <returns></returns>
         public static string Dec2HexHL<T>(T dec)
         {
-            var hex = Convert.ToInt64(dec).ToString("X4");
+            // A negative value is taken as its 16-bit word, e.g. -2 gives "FFFE".
+            var value = Convert.ToInt64(dec);
+            var hex = (value < 0 ? value & 0xFFFF : value).ToString("X4");
             return hex;
         }
 

@@ -16,6 +16,8 @@ namespace PRIRATIX.Device.PLC.Tests
             Assert.Equal("3412", PlcHelper.Dec2HexLH(4660));
             Assert.Equal("1234", PlcHelper.Dec2HexHL(4660));
             Assert.Equal("000A", PlcHelper.Dec2HexHL(10));
+            Assert.Equal("FFFE", PlcHelper.Dec2HexHL((short)-2));
+            Assert.Equal("FEFF", PlcHelper.Dec2HexLH((short)-2));
             Assert.Equal(4660, PlcHelper.Hex2DecLH<int>("3412"));
             Assert.Equal(4660, PlcHelper.Hex2DecHL<int>("1234"));
             Assert.Equal(new byte[] { 0x12, 0xAB }, PlcHelper.Hex2Bin("12AB3"));
@@ -29,6 +31,7 @@ namespace PRIRATIX.Device.PLC.Tests
             // 1.5f is 0x3FC00000: bytes 00 00 C0 3F in little-endian order.
             Assert.Equal(1.5f, PlcHelper.Hex2Float("0000C03F"));
             Assert.Equal(1.5f, PlcHelper.Dec2Float(new[] { 0x3FC0, 0x0000 }));
+            Assert.Equal(-1.5f, PlcHelper.Dec2Float(new short[] { unchecked((short)0xBFC0), 0x0000 }));
         }
 
         [Fact]
@@ -63,14 +66,15 @@ namespace PRIRATIX.Device.PLC.Tests
         }
 
         [Fact]
-        public void GetData_TriesTryParse_ThenChangeType()
+        public void GetData_TriesTryParse_ThenChangeType_AndGivesTheDefaultWhenNeitherConverts()
         {
             Assert.Equal(12, DataConverter.GetData("12", 0));
             Assert.Equal(-1, DataConverter.GetData("x", -1));
             Assert.Equal(5L, DataConverter.GetData<long>(5));
             Assert.Equal(7, DataConverter.GetData<int>(null, 7));
             Assert.Equal(7, DataConverter.GetData<int>(DBNull.Value, 7));
-            Assert.Throws<InvalidCastException>(() => DataConverter.GetData<int>(new object()));
+            Assert.Equal(3, DataConverter.GetData(new object(), 3));
+            Assert.Equal(DayOfWeek.Monday, DataConverter.GetData(new object(), DayOfWeek.Monday));
         }
 
         [Fact]

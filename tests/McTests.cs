@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Threading.Tasks;
 using Xunit;
 using static PRIRATIX.Device.PLC.Tests.TestPlc;
 
@@ -26,24 +27,36 @@ namespace PRIRATIX.Device.PLC.Tests
         }
 
         [Fact]
-        public void TagsWithGaps_AreSlicedFromOneBatchRead()
+        public void TagsWithGaps_AreWrittenInOneCall_AndSlicedFromOneBatchRead()
         {
             Comm_MC comm = new Comm_MC("127.0.0.1", 5002) { LogHandler = Log.Debug };
             PlcParam a = Tag("McGap", "A", "Int16", "D200");
+            PlcParam gap = Tag("McGap", "Gap", "UInt16", "D201");
+            PlcParam flag = Tag("McGap", "Flag", "Boolean", "D202");
             PlcParam b = Tag("McGap", "B", "Int16", "D203");
             PlcParam c = Tag("McGap", "C", "String", "D207", 2);
             a.DataValue = (short)1;
+            gap.DataValue = (ushort)40000;
+            flag.DataValue = true;
             b.DataValue = (short)-2;
             c.DataValue = "xyz";
-            foreach (PlcParam tag in new[] { a, b, c })
-            {
-                Assert.True((bool)comm.Write(new List<PlcParam> { tag }));
-            }
+            Assert.True((bool)comm.Write(new List<PlcParam> { gap }));
+            Assert.True((bool)comm.Write(new List<PlcParam> { c, a, flag, b }));
 
-            var values = Read(comm, Tag("McGap", "C", "String", "D207", 2), Tag("McGap", "A", "Int16", "D200"), Tag("McGap", "B", "Int16", "D203"));
-            Assert.Equal((short)1, values["A"]);
-            Assert.Equal((short)-2, values["B"]);
-            Assert.Equal("xyz", values["C"]);
+            var values = Read(comm, Tag("McGap", "C", "String", "D207", 2), Tag("McGap", "A", "Int16", "D200"), Tag("McGap", "Gap", "UInt16", "D201"), Tag("McGap", "Flag", "Boolean", "D202"), Tag("McGap", "B", "Int16", "D203"));
+            Assert.Equal(new object[] { (short)1, (ushort)40000, true, (short)-2, "xyz" }, new[] { values["A"], values["Gap"], values["Flag"], values["B"], values["C"] });
+        }
+
+        [Fact]
+        public void ReadsAndWritesFromTwoThreads_AllSucceed()
+        {
+            Comm_MC comm = new Comm_MC("127.0.0.1", 5002) { LogHandler = Log.Debug };
+            Parallel.For(0, 400, i =>
+            {
+                PlcParam tag = Tag("McThreads", "A", "Int32", "D300", 2);
+                tag.DataValue = i;
+                Assert.True(i % 2 == 0 ? (bool)comm.Write(new List<PlcParam> { tag }) : Read(comm, tag) != null);
+            });
         }
 
         [Fact]

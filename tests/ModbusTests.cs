@@ -1,5 +1,10 @@
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using static PRIRATIX.Device.PLC.Tests.TestPlc;
 
@@ -74,6 +79,44 @@ namespace PRIRATIX.Device.PLC.Tests
             word.DataValue = (short)321;
             Assert.True((bool)absolute.Write(new System.Collections.Generic.List<PlcParam> { word }));
             Assert.Equal((short)321, Read(raw, Tag("Opt", "Word", "Int16", "443201"))["Word"]);
+
+            // Tags apart from each other, or a bool before another tag, written in one call land
+            // at their own addresses and leave the register between them alone.
+            PlcParam between = Tag("Opt", "Between", "Int16", "43301");
+            between.DataValue = (short)99;
+            Assert.True((bool)raw.Write(new List<PlcParam> { between }));
+            PlcParam[] spread = { Tag("Opt", "A", "Int16", "43300"), Tag("Opt", "Flag", "Boolean", "43302"), Tag("Opt", "B", "Int16", "43303") };
+            spread[0].DataValue = (short)11;
+            spread[1].DataValue = true;
+            spread[2].DataValue = (short)-22;
+            Assert.True((bool)raw.Write(spread.ToList()));
+            var back = Read(raw, Tag("Opt", "A", "Int16", "43300"), Tag("Opt", "Between", "Int16", "43301"), Tag("Opt", "Flag", "Boolean", "43302"), Tag("Opt", "B", "Int16", "43303"));
+            Assert.Equal(new object[] { (short)11, (short)99, true, (short)-22 }, new[] { back["A"], back["Between"], back["Flag"], back["B"] });
+        }
+
+        [Fact]
+        public void AReplyInTwoSegments_IsReadWhole()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task peer = Task.Run(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    byte[] request = new byte[12];
+                    client.GetStream().Read(request, 0, 12);
+                    // One holding register, 0x1234, whose second byte comes 200 ms after the rest.
+                    byte[] reply = { request[0], request[1], 0, 0, 0, 5, 1, 3, 2, 0x12, 0x34 };
+                    client.GetStream().Write(reply, 0, 10);
+                    Thread.Sleep(200);
+                    client.GetStream().Write(reply, 10, 1);
+                }
+            });
+
+            var values = Read(Comm("127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + ":L"), Tag("Split", "Word", "Int16", "40001"));
+            Assert.Equal((short)0x1234, values["Word"]);
+            Assert.True(peer.Wait(5000));
+            listener.Stop();
         }
 
         [Fact]

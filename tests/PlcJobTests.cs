@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using PRIRATIX.Modular.Redis;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 using static PRIRATIX.Device.PLC.Tests.TestPlc;
 
@@ -28,6 +29,16 @@ namespace PRIRATIX.Device.PLC.Tests
             Assert.Equal("changed", rebuilt.Config.Desc);
             Assert.Null(Create("JobCacheAB", DeviceBrand.AB, CommType.OPCUA, "opc.tcp://127.0.0.1:4840"));
             Assert.Null(Create("JobCacheMC", DeviceBrand.Melsec, CommType.MC, "127.0.0.1"));
+
+            // Callers on two threads, one with a changed config, each get an instance of their own
+            // config.
+            string[] texts = new string[2];
+            for (int i = 0; i < 2; i++)
+            {
+                config.Desc = i.ToString();
+                texts[i] = JsonConvert.SerializeObject(config);
+            }
+            Parallel.For(0, 1000, i => Assert.Equal((i % 2).ToString(), PlcFactory.CreateInstance(texts[i % 2], Log).Config.Desc));
         }
 
         [Fact]
@@ -99,6 +110,16 @@ namespace PRIRATIX.Device.PLC.Tests
             Assert.True(plc.Run());
             Assert.True(WaitFor(() => RedisHelper.GetGroups(plc.Config.RedisQueueName, ref reason).Count == 0));
             Assert.True(plc.Stop());
+
+            // A queue Redis cannot read counts as empty: Stop still waits for the timed writer.
+            PlcConfig timed = Config("JobBadQueue", DeviceBrand.MODBUSPLC, CommType.MODBUSTCP, Modbus, Tag("JobBadQueue", "A", "Int16", "41041"));
+            timed.GroupList.Add(new PlcGroup { Name = "G", Mode = GroupType.Write, Timespan = 100, ParamList = timed.ParamList });
+            plc = Create(timed);
+            Assert.True(RedisHelper.Add(plc.Config.RedisQueueName, "not a list", ref reason));
+            Assert.True(plc.Run());
+            Assert.True(WaitFor(() => plc.State == PlcRunState.Runing));
+            Assert.True(plc.Stop());
+            Assert.True(WaitFor(() => plc.State == PlcRunState.Stoped));
         }
 
         [Fact]

@@ -35,6 +35,36 @@ namespace PRIRATIX.Device.PLC.Tests
         }
 
         [Fact]
+        public void Tcp_ReadsAStreamingPeer_WithoutLosingBytes()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task peer = Task.Factory.StartNew(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    client.NoDelay = true;
+                    for (int i = 0; i < 200000; i++)
+                    {
+                        client.GetStream().WriteByte(1);
+                    }
+                    client.GetStream().Read(new byte[1], 0, 1);
+                }
+            }, TaskCreationOptions.LongRunning);
+            int received = 0;
+            using (Comm_TCP comm = new Comm_TCP("127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port))
+            {
+                for (int i = 0; i < 100000 && received < 200000; i++)
+                {
+                    received += (comm.Read(null) as byte[])?.Length ?? 0;
+                }
+            }
+            Assert.Equal(200000, received);
+            Assert.True(peer.Wait(5000));
+            listener.Stop();
+        }
+
+        [Fact]
         public void Udp_SendsADatagramAndReadsTheAnswer_OrNullWhenNoneComes()
         {
             using (UdpClient peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))

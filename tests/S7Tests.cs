@@ -51,21 +51,24 @@ namespace PRIRATIX.Device.PLC.Tests
         }
 
         [Fact]
-        public void AReadSpreadOverTwoHundredBytes_IsBatched()
+        public void AReadSpreadOverTwoHundredBytes_IsBatched_PerDataBlock_EvenWhenItsFirstTagIsLonger()
         {
             PlcParam first = Tag("S7Wide", "First", "Int16", "DB1.DBW300");
             PlcParam last = Tag("S7Wide", "Last", "Int16", "DB1.DBW510");
+            PlcParam text = Tag("S7Wide", "Text", "String", "DB2.DBB100", 110);
+            PlcParam other = Tag("S7Wide", "Other", "Int16", "DB2.DBW400");
             first.DataValue = (short)300;
             last.DataValue = (short)510;
+            text.DataValue = new string('x', 100);
+            other.DataValue = (short)400;
             Comm_S7Net batched = new Comm_S7Net(CpuType.S71200, "127.0.0.1", 1102, 0, 0, 0, "1.0");
-            Assert.True((bool)batched.Write(new System.Collections.Generic.List<PlcParam> { first, last }));
+            Assert.True((bool)batched.Write(new System.Collections.Generic.List<PlcParam> { first, last, text, other }));
 
             Comm_S7Net_v2 pooled = new Comm_S7Net_v2(CpuType.S71200, "127.0.0.1", 1102, 0, 0, 0, "2.0", 2);
             foreach (IPlcComm comm in new IPlcComm[] { batched, pooled })
             {
-                var values = Read(comm, Tag("S7Wide", "First", "Int16", "DB1.DBW300"), Tag("S7Wide", "Last", "Int16", "DB1.DBW510"));
-                Assert.Equal((short)300, values["First"]);
-                Assert.Equal((short)510, values["Last"]);
+                var values = Read(comm, Tag("S7Wide", "First", "Int16", "DB1.DBW300"), Tag("S7Wide", "Last", "Int16", "DB1.DBW510"), Tag("S7Wide", "Text", "String", "DB2.DBB100", 110), Tag("S7Wide", "Other", "Int16", "DB2.DBW400"));
+                Assert.Equal(new object[] { (short)300, (short)510, text.DataValue, (short)400 }, new[] { values["First"], values["Last"], values["Text"], values["Other"] });
             }
         }
 
