@@ -105,7 +105,7 @@ namespace PRIRATIX.Device.PLC
                                 opcItems[i] = (OpcRcw.Da.OPCITEMSTATE)Marshal.PtrToStructure(pos, typeof(OpcRcw.Da.OPCITEMSTATE));
                                 // Results are packed OPCITEMSTATE structures, so the pointer moves
                                 // one structure size each step.
-                                pos = new IntPtr(pos.ToInt32() + Marshal.SizeOf(typeof(OpcRcw.Da.OPCITEMSTATE)));
+                                pos = new IntPtr(pos.ToInt64() + Marshal.SizeOf(typeof(OpcRcw.Da.OPCITEMSTATE)));
                                 group.ParamList[i].DataValue = opcItems[i].vDataValue;
                             }
                             else
@@ -293,8 +293,8 @@ namespace PRIRATIX.Device.PLC
                         OPCITEMRESULT opcItemResult = (OPCITEMRESULT)Marshal.PtrToStructure(pos, typeof(OPCITEMRESULT));
                         itemsID[len] = opcItemResult.hServer;
                         len++;
-                        // Stepping the pointer through ToInt32 assumes pointers fit in 32 bits.
-                        pos = new IntPtr(pos.ToInt32() + Marshal.SizeOf(typeof(OPCITEMRESULT)));
+                        // Stepped through ToInt64, so a pointer beyond 32 bits also holds.
+                        pos = new IntPtr(pos.ToInt64() + Marshal.SizeOf(typeof(OPCITEMRESULT)));
                     }
                     else
                     {
@@ -362,7 +362,7 @@ namespace PRIRATIX.Device.PLC
                             isSuccess = false;
                         }
                         // The server returns one state per item, a failed one included.
-                        pos = new IntPtr(pos.ToInt32() + Marshal.SizeOf(typeof(OpcRcw.Da.OPCITEMSTATE)));
+                        pos = new IntPtr(pos.ToInt64() + Marshal.SizeOf(typeof(OpcRcw.Da.OPCITEMSTATE)));
                     }
                     if (objMgt != null)
                     {

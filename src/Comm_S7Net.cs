@@ -396,6 +396,12 @@ namespace PRIRATIX.Device.PLC
                                             {
                                                 t.DataValue = BitConverter.ToDouble(tmp.Reverse().ToArray(), 0);
                                             }
+                                            else if (t.DataType == typeof(uint).FullName)
+                                            {
+                                                // Parsed as unsigned, so a value above
+                                                // int.MaxValue does not overflow.
+                                                t.DataValue = Convert.ToUInt32(PlcHelper.Bin2Hex(tmp), 16);
+                                            }
                                             else
                                             {
                                                 // Integer types are read big-endian through a hex
@@ -452,6 +458,10 @@ namespace PRIRATIX.Device.PLC
                     int end = int.MinValue;
                     int sum = 0;
                     List<byte> bytesList = new List<byte>();
+                    // next is the byte right after those packed so far. packed stays true while
+                    // each parameter starts there, in the data block of the first.
+                    int next = -1;
+                    bool packed = true;
                     paramList.ForEach(delegate (PlcParam t)
                     {
                         // This rule has no bit part, so addresses with a ".bit" suffix are
@@ -464,10 +474,12 @@ namespace PRIRATIX.Device.PLC
                             string strStart = m.Groups[2].Value;
                             if (int.TryParse(strDb, out int iDb1) && iDb != iDb1)
                             {
+                                packed &= next < 0;
                                 iDb = iDb1;
                             }
                             if (int.TryParse(strStart, out int iStart))
                             {
+                                packed &= next < 0 || iStart == next;
                                 start = start <= iStart ? start : iStart;
                                 end = end >= iStart ? end : iStart;
                                 // sum is the number of bytes the parameters claim. The packed
@@ -524,10 +536,17 @@ namespace PRIRATIX.Device.PLC
                                     Array.Copy(val, pval, Math.Min(val.Length, pval.Length));
                                     bytesList.AddRange(pval);
                                 }
+                                next = start + bytesList.Count;
                             }
                         }
                     });
 
+                    // Parameters apart from each other, out of address order or in more than one
+                    // data block are written one by one, each at its own address.
+                    if (!packed && paramList.Count > 1)
+                    {
+                        return paramList.All(t => (bool)WriteOld(new List<PlcParam> { t }));
+                    }
                     // Packed bytes beyond the declared total are dropped. If fewer were packed,
                     // only those are written.
                     int dataLen = Math.Min(sum, bytesList.Count);
@@ -539,8 +558,8 @@ namespace PRIRATIX.Device.PLC
                         if (plc.IsConnected)
                         {
                             // All values are written as one contiguous run starting at the lowest
-                            // offset, in list order. Parameters must therefore be given in address
-                            // order with no gaps.
+                            // offset, in list order; parameters that are not so are written one by
+                            // one above.
                             bool res = WriteMultipleBytes(buffer.ToList(), iDb, start);
                             return res;
                         }
@@ -619,6 +638,10 @@ namespace PRIRATIX.Device.PLC
                         int end = int.MinValue;
                         int sum = 0;
                         List<byte> bytesList = new List<byte>();
+                        // next is the byte right after those packed so far. packed stays true while
+                        // each parameter starts there, in the data block of the first.
+                        int next = -1;
+                        bool packed = true;
 
                         paramList.ForEach(delegate (PlcParam t)
                         {
@@ -632,10 +655,12 @@ namespace PRIRATIX.Device.PLC
                                 string strStart = m.Groups[2].Value;
                                 if (int.TryParse(strDb, out int iDb1) && iDb != iDb1)
                                 {
+                                    packed &= next < 0;
                                     iDb = iDb1;
                                 }
                                 if (int.TryParse(strStart, out int iStart))
                                 {
+                                    packed &= next < 0 || iStart == next;
                                     start = start <= iStart ? start : iStart;
                                     end = end >= iStart ? end : iStart;
                                     // Declared byte total used to trim the packed buffer before
@@ -682,10 +707,17 @@ namespace PRIRATIX.Device.PLC
                                         Array.Copy(val, pval, Math.Min(val.Length, pval.Length));
                                         bytesList.AddRange(pval);
                                     }
+                                    next = start + bytesList.Count;
                                 }
                             }
                         });
 
+                        // Parameters apart from each other, out of address order or in more than
+                        // one data block are written one by one, each at its own address.
+                        if (!packed && paramList.Count > 1)
+                        {
+                            return paramList.All(t => (bool)Write(new List<PlcParam> { t }));
+                        }
                         // Cuts the packed bytes to the declared total.
                         int dataLen = Math.Min(sum, bytesList.Count);
                         byte[] buffer = new byte[dataLen];
@@ -695,8 +727,8 @@ namespace PRIRATIX.Device.PLC
                             Connect();
                             if (plc.IsConnected)
                             {
-                                // One contiguous write from the lowest offset. Packed order must
-                                // match address order.
+                                // One contiguous write from the lowest offset; parameters out of
+                                // address order were written one by one above.
                                 bool res = WriteMultipleBytes(buffer.ToList(), iDb, start);
                                 return res;
                             }

@@ -627,6 +627,7 @@ namespace PRIRATIX.Device.PLC
                         }
                         else
                         {
+                            plc.Close();
                             plcPool.Remove(plc);
                         }
                     }

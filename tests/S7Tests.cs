@@ -44,10 +44,24 @@ namespace PRIRATIX.Device.PLC.Tests
         [InlineData("127.0.0.1:1102")]
         public void WritePLC_ThenReadPLC_OnTheRawPath(string ip)
         {
-            PlcBase plc = TestPlc.Create("S7Raw", DeviceBrand.Siemens, CommType.S7Net, ip, Tag("S7Raw", "Short", "Int16", "DB1.DBW100"), Tag("S7Raw", "Long", "Int32", "DB1.DBD102", 2));
+            PlcBase plc = TestPlc.Create("S7Raw", DeviceBrand.Siemens, CommType.S7Net, ip, Tag("S7Raw", "Short", "Int16", "DB1.DBW100"), Tag("S7Raw", "Long", "Int32", "DB1.DBD102", 2), Tag("S7Raw", "Big", "UInt32", "DB1.DBD106", 2));
 
             Assert.Equal("-321", RoundTrip(plc, "S7Raw.Short", "-321"));
             Assert.Equal("-7654321", RoundTrip(plc, "S7Raw.Long", "-7654321"));
+            Assert.Equal("3000000000", RoundTrip(plc, "S7Raw.Big", "3000000000"));
+
+            // Tags out of address order, apart from each other and in two data blocks, written in
+            // one call, land at their own addresses and leave the word between them alone.
+            Comm_S7Net raw = new Comm_S7Net(CpuType.S71200, ip.Split(':')[0], 1102);
+            PlcParam[] tags = { Tag("S7Raw", "B", "Int16", "DB1.DBW114"), Tag("S7Raw", "Between", "Int16", "DB1.DBW112"), Tag("S7Raw", "A", "Int16", "DB1.DBW110"), Tag("S7Raw", "C", "Int16", "DB2.DBW450") };
+            tags[1].DataValue = (short)7;
+            Assert.True((bool)raw.Write(new System.Collections.Generic.List<PlcParam> { tags[1] }));
+            tags[0].DataValue = (short)-2;
+            tags[2].DataValue = (short)1;
+            tags[3].DataValue = (short)3;
+            Assert.True((bool)raw.Write(new System.Collections.Generic.List<PlcParam> { tags[0], tags[2], tags[3] }));
+            var values = Read(raw, tags);
+            Assert.Equal(new object[] { (short)-2, (short)7, (short)1, (short)3 }, new[] { values["B"], values["Between"], values["A"], values["C"] });
         }
 
         [Fact]
