@@ -214,9 +214,9 @@ namespace PRIRATIX.Device.PLC
                     // its own slot; capturing idx directly would let the lambdas see its later
                     // value.
                     int threadIdx = ++idx;
-                    Thread thread2 = new Thread(() => AutoWrite(group, threadIdx));
-                    thread2.IsBackground = true;
-                    thread2.Start();
+                    Thread autoWriteThread = new Thread(() => AutoWrite(group, threadIdx));
+                    autoWriteThread.IsBackground = true;
+                    autoWriteThread.Start();
                 }
                 return true;
             }
@@ -368,10 +368,9 @@ namespace PRIRATIX.Device.PLC
                     };
                 if (!RedisHelper.CheckGroup(Config.RedisQueueName,writeGroup.groupName, out string reason))
                 {
-                    int result2 = RedisHelper.AddGroup(Config.RedisQueueName, writeGroup, ref reason);
-                    bool rtnValue2 = result2 == 1;
-                    logEntity += string.Format(":{0}", rtnValue2);
-                    return rtnValue2;
+                    bool added = RedisHelper.AddGroup(Config.RedisQueueName, writeGroup, ref reason) == 1;
+                    logEntity += string.Format(":{0}", added);
+                    return added;
                 }
             }
             catch (Exception ex)
@@ -406,8 +405,8 @@ namespace PRIRATIX.Device.PLC
                     return false;
                 }
                 // The driver fills in a copy, so Config.ParamList keeps no read value.
-                List<PlcParam> param2 = new List<PlcParam>() { this.DeepCopy<PlcParam>(param) };
-                List<PlcParam> result = Comm.Read(param2) as List<PlcParam>;
+                List<PlcParam> readList = new List<PlcParam>() { this.DeepCopy<PlcParam>(param) };
+                List<PlcParam> result = Comm.Read(readList) as List<PlcParam>;
                 if (result != null && result.Count > 0)
                 {
                     PlcParam plcParamResult = result[0];
@@ -555,8 +554,8 @@ namespace PRIRATIX.Device.PLC
                                         {
                                             logMsg += "\r\n[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "]" + "\t" + group.groupName + ":写入成功," + reason;
                                         }
-                                        int result1 = RedisHelper.DelGroup(Config.RedisQueueName, group.groupName, ref reason);
-                                        logMsg += string.Format("\r\n[{0}]\t{1}:删除队列结果:{2},{3}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"), group.groupName, result1, reason);
+                                        int deleted = RedisHelper.DelGroup(Config.RedisQueueName, group.groupName, ref reason);
+                                        logMsg += string.Format("\r\n[{0}]\t{1}:删除队列结果:{2},{3}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"), group.groupName, deleted, reason);
                                     }
                                     else if (group.queueStatus == 2)
                                     {
@@ -565,8 +564,8 @@ namespace PRIRATIX.Device.PLC
                                         {
                                             logMsg += "\r\n[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "]" + "\t" + group.groupName + ":写入成功," + reason;
                                             logMsg += "\r\n[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "]" + "\t" + group.groupName + ":自动删除队列开始";
-                                            int result3 = RedisHelper.DelGroup(Config.RedisQueueName, group.groupName, ref reason);
-                                            logMsg += string.Format("\r\n[{0}]\t{1}:自动删除队列结果:{2},{3}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"), group.groupName, result3, reason);
+                                            int deleted = RedisHelper.DelGroup(Config.RedisQueueName, group.groupName, ref reason);
+                                            logMsg += string.Format("\r\n[{0}]\t{1}:自动删除队列结果:{2},{3}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"), group.groupName, deleted, reason);
                                         }
                                     }
                                 }
@@ -593,7 +592,7 @@ namespace PRIRATIX.Device.PLC
                     #endregion
 
                     #region group read write
-                    string logMsg2 = "";
+                    string readLog = "";
                     try
                     {
                         string readReason = null;
@@ -602,10 +601,10 @@ namespace PRIRATIX.Device.PLC
                         List<PlcParam> paramList = this.DeepCopy<List<PlcParam>>(Config.ParamList) ?? new List<PlcParam>();
                         if (!Config.IsSimulate)
                         {
-                            List<PlcParam> param2 = Comm.Read(paramList) as List<PlcParam>;
-                            if (param2 != null && param2.Count > 0)
+                            List<PlcParam> resultList = Comm.Read(paramList) as List<PlcParam>;
+                            if (resultList != null && resultList.Count > 0)
                             {
-                                foreach (PlcParam param in param2)
+                                foreach (PlcParam param in resultList)
                                 {
                                     object value = PlcHelper.ChangeType(param.DataValue, param.DataType);
                                     // The Redis value key is the parameter's FullName. Trigger
@@ -637,9 +636,9 @@ namespace PRIRATIX.Device.PLC
                                         RedisHelper.Add<object>(keyLast, GetDefaultValue(Type.GetType(param.DataType)), ref readReason);
                                     }
                                 }
-                                // A non-empty logMsg2 marks this pass as failed, and that
+                                // A non-empty readLog marks this pass as failed, and that
                                 // suppresses the heartbeat below.
-                                logMsg2 += string.Format("[{0:yyyy-MM-dd HH:mm:ss:fff}]\t读取失败:{1}", DateTime.Now, Config.Name);
+                                readLog += string.Format("[{0:yyyy-MM-dd HH:mm:ss:fff}]\t读取失败:{1}", DateTime.Now, Config.Name);
                             }
                         }
                         else
@@ -666,14 +665,14 @@ namespace PRIRATIX.Device.PLC
                     }
                     catch (Exception ex)
                     {
-                        logMsg2 += ex.Message;
+                        readLog += ex.Message;
                         Log?.Error(ex.ToString());
                     }
                     finally
                     {
-                        if (!string.IsNullOrEmpty(logMsg2))
+                        if (!string.IsNullOrEmpty(readLog))
                         {
-                            Log?.Debug(logMsg2);
+                            Log?.Debug(readLog);
                         }
                     }
                     #endregion
@@ -685,7 +684,7 @@ namespace PRIRATIX.Device.PLC
                         // Example: Config.Name "P1" writes Unix milliseconds to the key
                         // "P1#Timestamp". The Timestamp property follows only when that Redis
                         // write succeeds.
-                        if (string.IsNullOrEmpty(logMsg2))
+                        if (string.IsNullOrEmpty(readLog))
                         {
                             string timestampReason = null;
                             long timestamp = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeMilliseconds();
@@ -763,25 +762,25 @@ namespace PRIRATIX.Device.PLC
                                 hasSetValue = false;
                                 break;
                             }
-                            string[] value2 = param.SetValue.ToString().Split(',');
-                            if (value2.Length == 0)
+                            string[] values = param.SetValue.ToString().Split(',');
+                            if (values.Length == 0)
                             {
                                 hasSetValue = false;
                                 break;
                             }
                             // The same index picks from every parameter's list, each wrapped by
-                            // its own length. For example, "1,2,3" with index 4 gives value2[1] =
+                            // its own length. For example, "1,2,3" with index 4 gives values[1] =
                             // "2".
-                            string setValue = value2[index % value2.Length];
+                            string setValue = values[index % values.Length];
                             try
                             {
                                 // Entries are keyed "<Config.Name>.<param.Name>". When two keys
                                 // match, the first value is kept.
-                                string plcParam = Config.Name + "." + param.Name;
-                                string plcValue = PlcHelper.ChangeType(setValue, param.DataType).ToString();
-                                if (!writeParams.ContainsKey(plcParam))
+                                string paramName = Config.Name + "." + param.Name;
+                                string paramValue = PlcHelper.ChangeType(setValue, param.DataType).ToString();
+                                if (!writeParams.ContainsKey(paramName))
                                 {
-                                    writeParams.Add(plcParam, plcValue);
+                                    writeParams.Add(paramName, paramValue);
                                 }
                             }
                             catch (Exception ex)
@@ -980,9 +979,9 @@ namespace PRIRATIX.Device.PLC
                 logEntity += "\r\n[WriteBegin]\t" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff");
                 // The returned result is the outcome of Comm.Write. The read-back below only adds
                 // its outcome to the log.
-                bool flag2 = (bool)Comm.Write(writeParamList);
+                bool written = (bool)Comm.Write(writeParamList);
                 logEntity += "\r\n[WriteFinish]\t" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff");
-                if (flag2)
+                if (written)
                 {
                     List<PlcParam> resultList = Comm.Read(writeParamList) as List<PlcParam>;
                     if (resultList == null)
@@ -1008,7 +1007,7 @@ namespace PRIRATIX.Device.PLC
                         logEntity += "\r\n[Detail]\t" + "写PLC成功";
                     }
                 }
-                return flag2;
+                return written;
             }
             catch (Exception ex)
             {
@@ -1036,8 +1035,7 @@ namespace PRIRATIX.Device.PLC
             try
             {
                 string json = JsonConvert.SerializeObject(obj);
-                T obj2 = JsonConvert.DeserializeObject<T>(json);
-                return obj2;
+                return JsonConvert.DeserializeObject<T>(json);
             }
             catch (Exception ex)
             {

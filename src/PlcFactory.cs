@@ -33,8 +33,8 @@ namespace PRIRATIX.Device.PLC
                             // Change detection compares both configs as Newtonsoft writes them, so
                             // only a changed value recreates the connection; formatting, key order
                             // or whitespace of the text do not.
-                            string config2 = JsonConvert.SerializeObject(dic[id].Config);
-                            if (config2 != JsonConvert.SerializeObject(config))
+                            string cachedConfig = JsonConvert.SerializeObject(dic[id].Config);
+                            if (cachedConfig != JsonConvert.SerializeObject(config))
                             {
                                 // The old instance is disposed before removal so its connection is
                                 // closed before a new one opens to the same controller.
@@ -52,28 +52,22 @@ namespace PRIRATIX.Device.PLC
                                 switch (config.Brand)
                                 {
                                     case DeviceBrand.Melsec:
-                                        PlcBase melsec = new Melsec(comm, config, logger);
-                                        dic.Add(id, melsec);
+                                        dic.Add(id, new Melsec(comm, config, logger));
                                         break;
                                     case DeviceBrand.Siemens:
-                                        PlcBase siemens = new Siemens(comm, config, logger);
-                                        dic.Add(id, siemens);
+                                        dic.Add(id, new Siemens(comm, config, logger));
                                         break;
                                     case DeviceBrand.AB:
-                                        PlcBase ab = new AB(comm, config, logger);
-                                        dic.Add(id, ab);
+                                        dic.Add(id, new AB(comm, config, logger));
                                         break;
                                     case DeviceBrand.AMSAMOTION:
-                                        PlcBase gs = new AMSAMOTION(comm, config, logger);
-                                        dic.Add(id, gs);
+                                        dic.Add(id, new AMSAMOTION(comm, config, logger));
                                         break;
                                     case DeviceBrand.MODBUSPLC:
-                                        PlcBase modbusPlc = new ModbusPLC(comm, config, logger);
-                                        dic.Add(id, modbusPlc);
+                                        dic.Add(id, new ModbusPLC(comm, config, logger));
                                         break;
                                     case DeviceBrand.OPCUAPLC:
-                                        PlcBase opcUaPLC = new OpcUaPLC(comm, config, logger);
-                                        dic.Add(id, opcUaPLC);
+                                        dic.Add(id, new OpcUaPLC(comm, config, logger));
                                         break;
                                     default:
                                         break;
@@ -114,11 +108,11 @@ namespace PRIRATIX.Device.PLC
                     {
                         if (dic.ContainsKey(id))
                         {
-                            string config2 = JsonConvert.SerializeObject(dic[id].Config);
+                            string cachedConfig = JsonConvert.SerializeObject(dic[id].Config);
                             // The file's config is compared as Newtonsoft writes it, so its
                             // indentation does not count as a change. An instance built from
                             // another source is rebuilt, so ConfigFilePath is this file.
-                            if (config2 != JsonConvert.SerializeObject(config) || dic[id].ConfigFilePath != configPath)
+                            if (cachedConfig != JsonConvert.SerializeObject(config) || dic[id].ConfigFilePath != configPath)
                             {
                                 dic[id].Dispose();
                                 dic.Remove(id);
@@ -132,28 +126,22 @@ namespace PRIRATIX.Device.PLC
                                 switch (config.Brand)
                                 {
                                     case DeviceBrand.Melsec:
-                                        PlcBase melsec = new Melsec(comm, config, logger) { ConfigFilePath = configPath };
-                                        dic.Add(id, melsec);
+                                        dic.Add(id, new Melsec(comm, config, logger) { ConfigFilePath = configPath });
                                         break;
                                     case DeviceBrand.Siemens:
-                                        PlcBase siemens = new Siemens(comm, config, logger) { ConfigFilePath = configPath };
-                                        dic.Add(id, siemens);
+                                        dic.Add(id, new Siemens(comm, config, logger) { ConfigFilePath = configPath });
                                         break;
                                     case DeviceBrand.AB:
-                                        PlcBase ab = new AB(comm, config, logger) { ConfigFilePath = configPath };
-                                        dic.Add(id, ab);
+                                        dic.Add(id, new AB(comm, config, logger) { ConfigFilePath = configPath });
                                         break;
                                     case DeviceBrand.AMSAMOTION:
-                                        PlcBase gs = new AMSAMOTION(comm, config, logger) { ConfigFilePath = configPath };
-                                        dic.Add(id, gs);
+                                        dic.Add(id, new AMSAMOTION(comm, config, logger) { ConfigFilePath = configPath });
                                         break;
                                     case DeviceBrand.MODBUSPLC:
-                                        PlcBase modbusPlc = new ModbusPLC(comm, config, logger) { ConfigFilePath = configPath };
-                                        dic.Add(id, modbusPlc);
+                                        dic.Add(id, new ModbusPLC(comm, config, logger) { ConfigFilePath = configPath });
                                         break;
                                     case DeviceBrand.OPCUAPLC:
-                                        PlcBase opcUaPLC = new OpcUaPLC(comm, config, logger) { ConfigFilePath = configPath };
-                                        dic.Add(id, opcUaPLC);
+                                        dic.Add(id, new OpcUaPLC(comm, config, logger) { ConfigFilePath = configPath });
                                         break;
                                     default:
                                         break;
@@ -199,13 +187,13 @@ namespace PRIRATIX.Device.PLC
                     }
                 case CommType.S7Net:
                     {
-                        var test = config.IP.Split(':');
-                        if (test.Length >= 2)
+                        var parts = config.IP.Split(':');
+                        if (parts.Length >= 2)
                         {
-                            string ip = test[0];
+                            string ip = parts[0];
                             // A non-numeric port parses to 0, which the fallback constructors
                             // below still receive.
-                            int.TryParse(test[1], out int port);
+                            int.TryParse(parts[1], out int port);
                             CpuType cpuType;
                             switch (config.Model)
                             {
@@ -219,22 +207,21 @@ namespace PRIRATIX.Device.PLC
                                 default: cpuType = CpuType.S71500; break;
                             }
 
-                            string a = config.IP;
                             string pattern = @"^(?<ip>((?:25[0-5]|2[0-4]\d|1\d\d|[1-9]?\d)\.){3}(?:25[0-5]|2[0-4]\d|1\d\d|[1-9]?\d))
 :(?<port>0|[1-9]\d{0,4}|[1-5]\d{4}|6[0-4]\d{3}|65[0-4]\d{2}|655[0-2]\d|6553[0-5])
 (?:(?::(?<number>\d+)|\[(?<rack>\d+),(?<slot>\d+)\]|\[v(?<ver>\d+\.\d+)\]|\[(?<size>\d+)\])){0,4}$";
 
-                            var t2 = Regex.Match(a, pattern, RegexOptions.IgnorePatternWhitespace);
-                            if (t2.Success)
+                            var match = Regex.Match(config.IP, pattern, RegexOptions.IgnorePatternWhitespace);
+                            if (match.Success)
                             {
 
-                                string Ip = t2.Groups["ip"].Value;
-                                int.TryParse(t2.Groups["port"].Value, out var Port);
-                                int.TryParse(t2.Groups["number"].Value, out var Number);
-                                short.TryParse(t2.Groups["rack"].Value, out var Rack);
-                                short.TryParse(t2.Groups["slot"].Value, out var Slot);
-                                string ver = t2.Groups["ver"].Value;
-                                int.TryParse(t2.Groups["size"].Value, out var Size);
+                                string Ip = match.Groups["ip"].Value;
+                                int.TryParse(match.Groups["port"].Value, out var Port);
+                                int.TryParse(match.Groups["number"].Value, out var Number);
+                                short.TryParse(match.Groups["rack"].Value, out var Rack);
+                                short.TryParse(match.Groups["slot"].Value, out var Slot);
+                                string ver = match.Groups["ver"].Value;
+                                int.TryParse(match.Groups["size"].Value, out var Size);
                                 // Only the exact version string "2.0" selects the second transport;
                                 // no version or any other version goes to the first.
                                 if (ver != "2.0")
@@ -252,7 +239,7 @@ namespace PRIRATIX.Device.PLC
                             {
                                 // Input the pattern rejects falls back to "ip:port[:number]" with
                                 // rack and slot 0.
-                                if (test.Length >= 3 && int.TryParse(test[2], out int num))
+                                if (parts.Length >= 3 && int.TryParse(parts[2], out int num))
                                 {
                                     comm = new Comm_S7Net(cpuType, ip, port, 0, 0, num, "");
                                 }
@@ -268,11 +255,11 @@ namespace PRIRATIX.Device.PLC
                     }
                 case CommType.MC:
                     {
-                        var test = config.IP.Split(':');
-                        if (test.Length >= 2)
+                        var parts = config.IP.Split(':');
+                        if (parts.Length >= 2)
                         {
-                            string ip = test[0];
-                            int.TryParse(test[1], out int port);
+                            string ip = parts[0];
+                            int.TryParse(parts[1], out int port);
                             comm = new Comm_MC(ip, port);
                         }
 

@@ -18,10 +18,7 @@ namespace PRIRATIX.Device.PLC
             // X4 pads to at least four digits, e.g. 4660 becomes "1234" and Dec2HexLH returns
             // "3412"; a value above 0xFFFF gives more digits and only the first four are swapped.
             var hex = Dec2HexHL(dec);
-            var hex1 = hex.Substring(0, 2);
-            var hex2 = hex.Substring(2, 2);
-            var result = hex2 + hex1;
-            return result;
+            return hex.Substring(2, 2) + hex.Substring(0, 2);
         }
 
         /// <summary>
@@ -33,8 +30,7 @@ namespace PRIRATIX.Device.PLC
         {
             // A negative value is taken as its 16-bit word, e.g. -2 gives "FFFE".
             var value = Convert.ToInt64(dec);
-            var hex = (value < 0 ? value & 0xFFFF : value).ToString("X4");
-            return hex;
+            return (value < 0 ? value & 0xFFFF : value).ToString("X4");
         }
 
         /// <summary>
@@ -46,11 +42,8 @@ namespace PRIRATIX.Device.PLC
         {
             // Expects at least four hex digits and reads only the first four, e.g. "3412" becomes
             // 0x1234 = 4660.
-            var test1 = hex.Substring(0, 2);
-            var test2 = hex.Substring(2, 2);
-            var test = Convert.ToInt32(test2 + test1, 16);
-            var result = DataConverter.GetData(test, default(T));
-            return result;
+            var value = Convert.ToInt32(hex.Substring(2, 2) + hex.Substring(0, 2), 16);
+            return DataConverter.GetData(value, default(T));
         }
 
         /// <summary>
@@ -60,9 +53,7 @@ namespace PRIRATIX.Device.PLC
         /// <returns></returns>
         public static T Hex2DecHL<T>(string hex)
         {
-            var test = Convert.ToInt32(hex, 16);
-            var result = DataConverter.GetData(test, default(T));
-            return result;
+            return DataConverter.GetData(Convert.ToInt32(hex, 16), default(T));
         }
 
         /// <summary>
@@ -76,8 +67,7 @@ namespace PRIRATIX.Device.PLC
             var bin = new byte[hex.Length / 2];
             for (var i = 0; i < bin.Length; i++)
             {
-                var test = hex.Substring(i * 2, 2);
-                bin[i] = Convert.ToByte(test, 16);
+                bin[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
             }
             return bin;
         }
@@ -115,8 +105,7 @@ namespace PRIRATIX.Device.PLC
             }
             // ToSingle uses machine byte order, which is little-endian on Windows; data must hold
             // at least four bytes or it throws.
-            var result = BitConverter.ToSingle(data, 0);
-            return result;
+            return BitConverter.ToSingle(data, 0);
         }
 
         /// <summary>
@@ -134,8 +123,7 @@ namespace PRIRATIX.Device.PLC
             {
                 hex += Dec2HexLH(dec[i - 1]);
             }
-            float result = Hex2Float(hex);
-            return result;
+            return Hex2Float(hex);
         }
 
         /// <summary>
@@ -181,8 +169,7 @@ namespace PRIRATIX.Device.PLC
                     var res = new object[temp.Length];
                     for (var i = 0; i < temp.Length; i++)
                     {
-                        object obj = Convert.ChangeType(temp[i], ttype);
-                        res[i] = obj;
+                        res[i] = Convert.ChangeType(temp[i], ttype);
                     }
                     return res;
                 }
@@ -193,9 +180,8 @@ namespace PRIRATIX.Device.PLC
                 // and 32768 becomes -32768.
                 if (ttype == typeof(Int16))
                 {
-                    object data = Convert.ChangeType(value, typeof(Int32));
-                    int val = (int)data;
-                    if (val > 32767)
+                    int val = (int)Convert.ChangeType(value, typeof(Int32));
+                    if (val > short.MaxValue)
                     {
                         val = val - 65536;
                         return Convert.ChangeType(val, ttype);
