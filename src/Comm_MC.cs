@@ -123,12 +123,11 @@ namespace PRIRATIX.Device.PLC
                         });
 
                         string szDevice = $"D{start}";
-                        int iSize = sum; ;
 
-                        short[] value = new short[iSize];
+                        short[] value = new short[sum];
                         DateTime dateTime = DateTime.Now;
                         logBuilder.Append("\r\n[" + dateTime.ToString("yyyy-MM-dd HH:mm:ss.fff") + "]")
-                            .Append($"szDevice={szDevice},iSize={iSize},isConnected={isConnected}");
+                            .Append($"szDevice={szDevice},iSize={sum},isConnected={isConnected}");
 
                         // The reconnect and the read run under the locker lock that Write uses,
                         // so a read never disposes or shares the client in use by a write.
@@ -136,8 +135,7 @@ namespace PRIRATIX.Device.PLC
                         {
                             if (!isConnected)
                             {
-                                bool flag = Connect(); //尝试重连
-                                if (!flag)
+                                if (!Connect()) //尝试重连
                                 {
                                     DateTime dateTime2 = DateTime.Now;
                                     logBuilder.Append("\r\n[" + dateTime2.ToString("yyyy-MM-dd HH:mm:ss.fff") + "]" + "连接失败");
@@ -173,16 +171,16 @@ namespace PRIRATIX.Device.PLC
                             // int.Parse throws here for any address the earlier TryParse skipped.
                             // The outer catch then logs the error and returns null.
                             int index = int.Parse(list[i].Address.Replace("D", ""));
-                            int iIndex = index - start;
-                            int iEnd = list[i].Length;
-                            short[] _buff = new short[iEnd];
+                            int offset = index - start;
+                            int length = list[i].Length;
+                            short[] words = new short[length];
                             // Each entry takes its own Length words, starting at its offset from
                             // the batch start. For example, D110 with start 100 copies
                             // value[10..11].
-                            Array.Copy(value, iIndex, _buff, 0, iEnd);
+                            Array.Copy(value, offset, words, 0, length);
                             // The result is written back onto the caller's PlcParam objects, and
                             // the sorted list is returned.
-                            list[i].DataValue = ChangeShortArrayType(_buff, list[i].DataType);
+                            list[i].DataValue = ChangeShortArrayType(words, list[i].DataType);
                         }
                         return list;
 
@@ -228,14 +226,14 @@ namespace PRIRATIX.Device.PLC
 
                                 // ConvertToShort returns null for an unknown DataType. AddRange
                                 // then throws, and the outer catch returns false.
-                                short[] data1 = ConvertToShort(t);
-                                _list.AddRange(data1);
+                                short[] words = ConvertToShort(t);
+                                _list.AddRange(words);
                                 KeyValuePair<int, List<short>> block = blocks.LastOrDefault();
                                 if (block.Value == null || block.Key + block.Value.Count != index)
                                 {
                                     blocks.Add(block = new KeyValuePair<int, List<short>>(index, new List<short>()));
                                 }
-                                block.Value.AddRange(data1);
+                                block.Value.AddRange(words);
                             }
                         });
                         string szDevice = $"D{start}";
@@ -254,8 +252,7 @@ namespace PRIRATIX.Device.PLC
 
                             if (!isConnected)
                             {
-                                bool flag = Connect(); //尝试重连
-                                if (!flag)
+                                if (!Connect()) //尝试重连
                                 {
                                     DateTime dateTime2 = DateTime.Now;
                                     logBuilder.Append("\r\n[" + dateTime2.ToString("yyyy-MM-dd HH:mm:ss.fff") + "]" + "连接失败");
@@ -376,7 +373,7 @@ namespace PRIRATIX.Device.PLC
             if (p.DataType == typeof(string).FullName)
             {
                 string val = Convert.ToString(p.DataValue);
-                // Padding to even length gives each word two characters, so yu is always false
+                // Padding to even length gives each word two characters, so isOdd is always false
                 // after this step.
                 if (val.Length % 2 == 1)
                 {
@@ -384,22 +381,22 @@ namespace PRIRATIX.Device.PLC
                 }
                 valueByte = Encoding.ASCII.GetBytes(val);
 
-                bool yu = false;
+                bool isOdd = false;
                 if (valueByte.Length % 2 != 0)
                 {
-                    yu = true;
+                    isOdd = true;
                 }
 
-                int l = yu ? valueByte.Length / 2 + 1 : valueByte.Length / 2;
+                int wordCount = isOdd ? valueByte.Length / 2 + 1 : valueByte.Length / 2;
                 // The output is always exactly p.Length words. Longer text is cut off and shorter
                 // text is filled with zeros.
                 short[] shorts = new short[p.Length];
                 for (int i = 0; i < p.Length; i++)
                 {
-                    if (i < l)
+                    if (i < wordCount)
                     {
 
-                        if (2 * i + 1 == valueByte.Length && yu)
+                        if (2 * i + 1 == valueByte.Length && isOdd)
                         {
                             shorts[i] = Convert.ToInt16(val[2 * i] * 256);
                         }
@@ -439,8 +436,7 @@ namespace PRIRATIX.Device.PLC
                 short[] _short = new short[iLen];
                 for (int i = 0; i < iLen; i++)
                 {
-                    short _value = BitConverter.ToInt16(valueByte, i * 2);
-                    _short[i] = _value;
+                    _short[i] = BitConverter.ToInt16(valueByte, i * 2);
                 }
                 return _short;
             }
@@ -465,15 +461,13 @@ namespace PRIRATIX.Device.PLC
                 // null here. The string branch then throws NullReferenceException, and Read's
                 // catch returns null.
                 ushort[] values = value as ushort[];
-                int byteslen = values.Length * 2;
-                byte[] bytss = new byte[byteslen];
+                byte[] bytes = new byte[values.Length * 2];
                 for (int i = 0; i < values.Length; i++)
                 {
-                    bytss[2 * i] = (byte)values[i];
-                    bytss[2 * i + 1] = (byte)((values[i] - bytss[2 * i]) / 256);
+                    bytes[2 * i] = (byte)values[i];
+                    bytes[2 * i + 1] = (byte)((values[i] - bytes[2 * i]) / 256);
                 }
-                var ret = Encoding.ASCII.GetString(bytss).Replace("\0", "").Trim();
-                return ret;
+                return Encoding.ASCII.GetString(bytes).Replace("\0", "").Trim();
             }
             else
             {
@@ -486,10 +480,9 @@ namespace PRIRATIX.Device.PLC
                 if (dt == typeof(float)) return BitConverter.ToSingle(bytes, 0);
                 if (dt == typeof(double)) return BitConverter.ToDouble(bytes, 0);
                 if (dt == typeof(ushort)) return BitConverter.ToUInt16(bytes, 0);
-                short val = values[0];
                 // Convert.ChangeType range-checks the value, so a ushort is taken from the word's
                 // bytes above.
-                return Convert.ChangeType(val, dt);
+                return Convert.ChangeType(values[0], dt);
             }
         }
         #endregion

@@ -72,8 +72,8 @@ namespace PRIRATIX.Device.PLC
                     string szDevice = "D" + start;
                     int iSize = sum;
                     short[] lpdwBuffer = new short[iSize];
-                    DateTime dt11 = DateTime.Now;
-                    sblog.Append("\r\n[").Append( dt11.ToString("yyyy-MM-dd HH:mm:ss.fff") ).Append("]szDevice=").Append(szDevice).Append(",iSize=").Append(iSize);
+                    DateTime callStart = DateTime.Now;
+                    sblog.Append("\r\n[").Append( callStart.ToString("yyyy-MM-dd HH:mm:ss.fff") ).Append("]szDevice=").Append(szDevice).Append(",iSize=").Append(iSize);
                     // The driver fills the array in place from its first element, so the buffer
                     // must already hold iSize words. Calls into the driver take the lock Write
                     // uses, so a read and a write never share the connection at once.
@@ -82,9 +82,9 @@ namespace PRIRATIX.Device.PLC
                     {
                         result = mx.ReadDeviceBlock2(szDevice, iSize, out lpdwBuffer[0]);
                     }
-                    DateTime dt22 = DateTime.Now;
-                    sblog.Append("\r\n[" ).Append( dt22.ToString("yyyy-MM-dd HH:mm:ss.fff") ).Append("]").Append(result);
-                    sblog.Append("\r\n" ).Append((dt22 - dt11).TotalMilliseconds).Append(" ms");
+                    DateTime callEnd = DateTime.Now;
+                    sblog.Append("\r\n[" ).Append( callEnd.ToString("yyyy-MM-dd HH:mm:ss.fff") ).Append("]").Append(result);
+                    sblog.Append("\r\n" ).Append((callEnd - callStart).TotalMilliseconds).Append(" ms");
                     if (result == 0)
                     {
                         byte[] tmp = new byte[iSize * 2];
@@ -95,29 +95,29 @@ namespace PRIRATIX.Device.PLC
                             int index = int.Parse(ls[i].Address.Replace("D", ""));
                             int offset = index - start;
                             int len = ls[i].Length;
-                            short[] lpdwBuffer1 = new short[len];
+                            short[] words = new short[len];
                             // Each parameter takes its own slice of the block, counted from the
                             // lowest address.
-                            Array.Copy(lpdwBuffer, offset, lpdwBuffer1, 0, len);
+                            Array.Copy(lpdwBuffer, offset, words, 0, len);
 
                             // The slice is a short[]; ChangeShortArrayType decodes a tag of two
                             // or more words from all of them.
-                            ls[i].DataValue = ChangeShortArrayType(lpdwBuffer1, ls[i].DataType);
+                            ls[i].DataValue = ChangeShortArrayType(words, ls[i].DataType);
                         }
 
                         return ls;
                     }
                     else if (result == -268435452) { //连接断开
-                        DateTime dt1 = DateTime.Now;
-                        sblog.Append("\r\n[").Append(dt1.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append("]Open");
+                        DateTime openStart = DateTime.Now;
+                        sblog.Append("\r\n[").Append(openStart.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append("]Open");
                         int open;
                         lock (locker)
                         {
                             open = mx.Open();
                         }
-                        DateTime dt2 = DateTime.Now;
-                        sblog.Append("\r\n[").Append(dt2.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append("]").Append(open);
-                        sblog.Append("\r\n").Append((dt2 - dt1).TotalMilliseconds).Append(" ms");
+                        DateTime openEnd = DateTime.Now;
+                        sblog.Append("\r\n[").Append(openEnd.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append("]").Append(open);
+                        sblog.Append("\r\n").Append((openEnd - openStart).TotalMilliseconds).Append(" ms");
                     }
                     //记录日志
                     LogHandler?.Invoke(sblog.ToString());
@@ -175,8 +175,8 @@ namespace PRIRATIX.Device.PLC
                     lock (locker)
                     {
 
-                        DateTime dt11 = DateTime.Now;
-                        sblog.Append("\r\n[").Append(dt11.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append("]szDevice=").Append(szDevice).Append(",iSize=").Append(iSize).Append(",Data=").Append(String.Join("-", lpdwBuffer));
+                        DateTime callStart = DateTime.Now;
+                        sblog.Append("\r\n[").Append(callStart.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append("]szDevice=").Append(szDevice).Append(",iSize=").Append(iSize).Append(",Data=").Append(String.Join("-", lpdwBuffer));
                         int result = 0;
                         foreach (KeyValuePair<int, List<short>> block in blocks)
                         {
@@ -188,19 +188,19 @@ namespace PRIRATIX.Device.PLC
                             }
                         }
 
-                        DateTime dt22 = DateTime.Now;
-                        sblog.Append("\r\n[").Append(dt22.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append("]result=").Append(result);
-                        sblog.Append("\r\n").Append((dt22 - dt11).TotalMilliseconds).Append(" ms");
+                        DateTime callEnd = DateTime.Now;
+                        sblog.Append("\r\n[").Append(callEnd.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append("]result=").Append(result);
+                        sblog.Append("\r\n").Append((callEnd - callStart).TotalMilliseconds).Append(" ms");
                         // On a lost link the station is reopened, but the write is still reported
                         // as failed.
                         if (result == -268435452)
                         { //连接断开
-                            DateTime dt1 = DateTime.Now;
-                            sblog.Append("\r\n[").Append(dt1.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append("]Open");
+                            DateTime openStart = DateTime.Now;
+                            sblog.Append("\r\n[").Append(openStart.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append("]Open");
                             int open = mx.Open();
-                            DateTime dt2 = DateTime.Now;
-                            sblog.Append("\r\n[").Append(dt2.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append("]").Append(open);
-                            sblog.Append("\r\n").Append((dt2 - dt1).TotalMilliseconds).Append(" ms");
+                            DateTime openEnd = DateTime.Now;
+                            sblog.Append("\r\n[").Append(openEnd.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append("]").Append(open);
+                            sblog.Append("\r\n").Append((openEnd - openStart).TotalMilliseconds).Append(" ms");
                         }
                         bool isWrite = result == 0;
                         if (!isWrite)
@@ -289,12 +289,12 @@ namespace PRIRATIX.Device.PLC
                     str = str + " ";
                 }
                 dbuffer = Encoding.ASCII.GetBytes(str);
-                bool isSum = false;
+                bool isOdd = false;
                 if (dbuffer.Length % 2 != 0)
                 {
-                    isSum = true;
+                    isOdd = true;
                 }
-                int len = isSum ? dbuffer.Length / 2 + 1 : dbuffer.Length / 2;
+                int len = isOdd ? dbuffer.Length / 2 + 1 : dbuffer.Length / 2;
                 // The string result is always p.Length words long; spare words are zero, and
                 // characters beyond that length are dropped.
                 short[] arr = new short[p.Length];
@@ -302,7 +302,7 @@ namespace PRIRATIX.Device.PLC
                 {
                     if (i < len)
                     {
-                        if (2 * i + 1 == dbuffer.Length && isSum)
+                        if (2 * i + 1 == dbuffer.Length && isOdd)
                         {
                             arr[i] = Convert.ToInt16(str[2 * i] * 256);
                         }
@@ -336,8 +336,7 @@ namespace PRIRATIX.Device.PLC
                 short[] sbuffer = new short[count];
                 for (int i = 0; i < count; i++)
                 {
-                    short v = BitConverter.ToInt16(dbuffer, i * 2);
-                    sbuffer[i] = v;
+                    sbuffer[i] = BitConverter.ToInt16(dbuffer, i * 2);
                 }
                 return sbuffer;
             }
@@ -374,8 +373,7 @@ namespace PRIRATIX.Device.PLC
                 if (outType == typeof(float)) return BitConverter.ToSingle(bytes, 0);
                 if (outType == typeof(double)) return BitConverter.ToDouble(bytes, 0);
                 if (outType == typeof(ushort)) return BitConverter.ToUInt16(bytes, 0);
-                short tmp0 = tmp[0];
-                return Convert.ChangeType(tmp0, outType);
+                return Convert.ChangeType(tmp[0], outType);
             }
         }
 

@@ -18,7 +18,7 @@ namespace PRIRATIX.Device.PLC
         private static object _idLocker = new object();
         private static int _transferId = 0;
 
-        private IPEndPoint _socket;
+        private IPEndPoint _endPoint;
         private TcpClient _tcpClient;
         private NetworkStream _stream;
         private string _server;
@@ -68,7 +68,7 @@ namespace PRIRATIX.Device.PLC
                 }
             }
             // The endpoint is built only once here and is reused by every reconnect.
-            _socket = new IPEndPoint(ip, port);
+            _endPoint = new IPEndPoint(ip, port);
             // The default timeout is 500 ms. SendAndReceive counts it down in 100 ms steps, so
             // this gives five checks for a reply.
             Timeout = 500;
@@ -127,7 +127,7 @@ namespace PRIRATIX.Device.PLC
                 // two sockets open.
                 DisConnect();
                 _tcpClient = new TcpClient();
-                _tcpClient.Connect(_socket);
+                _tcpClient.Connect(_endPoint);
                 _stream = _tcpClient.GetStream();
                 cStr.AppendFormat("--成功");
                 return true;
@@ -200,39 +200,37 @@ namespace PRIRATIX.Device.PLC
                         int id = GenerateId();
 
                         int s = start;
-                        int u = 0;
-                        int wei = 0;//记录位数
+                        int digits = 0;//记录位数
                         // This loop counts the decimal digits of start. For example, 40010 has 5
                         // digits, which gives max = 10000.
                         do
                         {
-                            u = s % 10;
                             s = s / 10;
-                            wei += 1;
+                            digits += 1;
                         }
                         while (s > 0);
-                        int max = (int)Math.Pow(10, wei - 1);
+                        int max = (int)Math.Pow(10, digits - 1);
                         //计算临时起始地址
-                        int START = start / max;
+                        int leadingDigit = start / max;
                         // In relative mode the offset is zero-based after the leading digit is
                         // removed. For example, 40010 becomes 10 - 1 = 9.
-                        int start1 = start - START * max - 1;
+                        int offset = start - leadingDigit * max - 1;
                         if (absolute)
                         {
                             // In absolute mode the address is sent as written.
-                            start1 = start;
+                            offset = start;
                         }
                         //确定读取方式
                         byte func = 0;
-                        if (START == 3)
+                        if (leadingDigit == 3)
                         {
                             func = 0x04;
                         }
-                        else if (START == 4)
+                        else if (leadingDigit == 4)
                         {
                             func = 0x03;
                         }
-                        else if (START == 1)
+                        else if (leadingDigit == 1)
                         {
                             func = 0x02;
                         }
@@ -249,12 +247,12 @@ namespace PRIRATIX.Device.PLC
                         while (processCount > 0)
                         {
                             int singlereadCount = Math.Min(count, processCount);//本次读取个数
-                            byte[] buf = CreateReadMessage(id, start1, singlereadCount, func);
+                            byte[] buf = CreateReadMessage(id, offset, singlereadCount, func);
                             // The expected frame is 7 header bytes, 1 function byte and 1 byte
                             // count, followed by 2 bytes per register. For example, 125 registers
                             // give 259 bytes.
                             int frameSize = singlereadCount * 2 + 9;
-                            byte[] recv = SendAndReceive(_socket, buf, frameSize);
+                            byte[] recv = SendAndReceive(_endPoint, buf, frameSize);
                             if (!CheckReadResponse(recv, id, singlereadCount, func, out string msg))
                             {
                                 cStr.AppendLine("Read");
@@ -271,7 +269,7 @@ namespace PRIRATIX.Device.PLC
                             completeCount += singlereadCount * 2;
                             // The next chunk continues at the register right after the ones just
                             // read, and it uses the same transaction id.
-                            start1 += singlereadCount;
+                            offset += singlereadCount;
                         }
 
                         for (int i = 0; i < addrList.Count; i++)
@@ -289,10 +287,9 @@ namespace PRIRATIX.Device.PLC
                                     // With the prefix enabled, the second byte holds the actual
                                     // string length, and only that many bytes after the two prefix
                                     // bytes are kept.
-                                    byte by1 = value[0];
-                                    byte by2 = value[1];
-                                    byte[] temp = new byte[by2];
-                                    Array.Copy(value, 2, temp, 0, by2);
+                                    byte length = value[1];
+                                    byte[] temp = new byte[length];
+                                    Array.Copy(value, 2, temp, 0, length);
                                     value = temp;
                                 }
                                 if (mode == 0)
@@ -300,7 +297,7 @@ namespace PRIRATIX.Device.PLC
                                     if (swap == 0)
                                     {
                                         //采用以下方式把对象化为字符串
-                                        addrList[i].DataValue = Encoding.ASCII.GetString(value.ToArray()).Replace("\0", "");
+                                        addrList[i].DataValue = Encoding.ASCII.GetString(value).Replace("\0", "");
                                     }
                                     else//21--12
                                     {
@@ -519,30 +516,28 @@ namespace PRIRATIX.Device.PLC
                     int id = GenerateId();
 
                     int s = start;
-                    int u = 0;
-                    int wei = 0;//记录位数
+                    int digits = 0;//记录位数
 
                     do
                     {
-                        u = s % 10;
                         s = s / 10;
-                        wei += 1;
+                        digits += 1;
                     }
                     while (s > 0);
-                    int max = (int)Math.Pow(10, wei - 1);
+                    int max = (int)Math.Pow(10, digits - 1);
                     //计算临时起始地址
-                    int START = start / max;
-                    int start1 = start - START * max - 1;
+                    int leadingDigit = start / max;
+                    int offset = start - leadingDigit * max - 1;
                     if (absolute)
                     {
-                        start1 = start;
+                        offset = start;
                     }
 
-                    byte[] buf = CreateWriteMessage(id, start1, write);
+                    byte[] buf = CreateWriteMessage(id, offset, write);
                     // A write response is always 12 bytes: the 7-byte header plus the function
                     // code, the start address and the register count.
-                    byte[] recv = SendAndReceive(_socket,buf, 6 + 6);
-                    bool result = CheckWriteResponse(recv, id, start1, size, out string msg);
+                    byte[] recv = SendAndReceive(_endPoint,buf, 6 + 6);
+                    bool result = CheckWriteResponse(recv, id, offset, size, out string msg);
                     if (!result)
                     {
                         cStr.AppendLine("Write");
