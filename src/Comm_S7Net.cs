@@ -113,7 +113,7 @@ namespace PRIRATIX.Device.PLC
             try
             {
                 var paramList = obj as List<PlcParam>;
-                var tmpRes = new List<PlcParam>();
+                var results = new List<PlcParam>();
                 // A null, empty or wrongly typed argument falls through to return null.
                 if (paramList != null && paramList.Count > 0)
                 {
@@ -242,10 +242,10 @@ namespace PRIRATIX.Device.PLC
                             }
                             // Only groups that were read completely get here, so the count check
                             // below shows whether every group succeeded.
-                            tmpRes.AddRange(sortList);
+                            results.AddRange(sortList);
                         }
                         // Returns null unless every requested parameter was filled.
-                        return tmpRes.Count == paramList.Count ? tmpRes : null;
+                        return results.Count == paramList.Count ? results : null;
                     }
                     else
                     {
@@ -269,9 +269,9 @@ namespace PRIRATIX.Device.PLC
                                 {
                                     string strDb = m.Groups[1].Value;
                                     string strStart = m.Groups[2].Value;
-                                    if (int.TryParse(strDb, out int iDb1) && iDb != iDb1)
+                                    if (int.TryParse(strDb, out int db) && iDb != db)
                                     {
-                                        iDb = iDb1;
+                                        iDb = db;
                                     }
                                     if (int.TryParse(strStart, out int iStart))
                                     {
@@ -414,10 +414,10 @@ namespace PRIRATIX.Device.PLC
                                         }
                                     }
                                 });
-                                tmpRes.AddRange(sortList);
+                                results.AddRange(sortList);
                             }
                         }
-                        return tmpRes.Count == paramList.Count ? tmpRes : null;
+                        return results.Count == paramList.Count ? results : null;
                     }
                 }
             }
@@ -430,7 +430,7 @@ namespace PRIRATIX.Device.PLC
         /// Swaps each pair of bytes, turning little-endian 16-bit units into big-endian in place.
         /// The array length must be even or the last step indexes past the end.
         /// </summary>
-        private void Reverse(byte[] b)
+        private void SwapBytePairs(byte[] b)
         {
             byte tmp;
             for (int i = 0; i < b.Length; i = i + 2)
@@ -472,10 +472,10 @@ namespace PRIRATIX.Device.PLC
                         {
                             string strDb = m.Groups[1].Value;
                             string strStart = m.Groups[2].Value;
-                            if (int.TryParse(strDb, out int iDb1) && iDb != iDb1)
+                            if (int.TryParse(strDb, out int db) && iDb != db)
                             {
                                 packed &= next < 0;
-                                iDb = iDb1;
+                                iDb = db;
                             }
                             if (int.TryParse(strStart, out int iStart))
                             {
@@ -491,11 +491,11 @@ namespace PRIRATIX.Device.PLC
                                     encoding = new UTF8Encoding();
                                     string data = Convert.ToString(t.DataValue);
                                     var val = Encoding.Unicode.GetBytes(data);
-                                    Reverse(val);
+                                    SwapBytePairs(val);
                                     // The character count is written as a big-endian Int16. It
                                     // goes into both header words.
                                     var len = BitConverter.GetBytes((Int16)(val.Length / 2));
-                                    Reverse(len);
+                                    SwapBytePairs(len);
                                     bytesList.AddRange(len);//×ÖÖ¸ÕëÏà¶ÔÆ«ÒÆ
                                     bytesList.AddRange(len);//×Ö·ûÊý
                                     bytesList.AddRange(val);//×Ö·û
@@ -560,8 +560,7 @@ namespace PRIRATIX.Device.PLC
                             // All values are written as one contiguous run starting at the lowest
                             // offset, in list order; parameters that are not so are written one by
                             // one above.
-                            bool res = WriteMultipleBytes(buffer.ToList(), iDb, start);
-                            return res;
+                            return WriteMultipleBytes(buffer.ToList(), iDb, start);
                         }
                     }
                 }
@@ -594,9 +593,9 @@ namespace PRIRATIX.Device.PLC
                                 string strDb = m.Groups[1].Value;
                                 string strStart = m.Groups[2].Value;
                                 // iDb is not used in this branch. Each item takes its own parsed
-                                // DB number, iDb1.
-                                if (int.TryParse(strDb, out int iDb1) && iDb != iDb1)
-                                    iDb = iDb1;
+                                // DB number, db.
+                                if (int.TryParse(strDb, out int db) && iDb != db)
+                                    iDb = db;
                                 
                                 if (!int.TryParse(strStart, out int iStart))
                                     return;
@@ -604,7 +603,7 @@ namespace PRIRATIX.Device.PLC
                                 var item = new DataItem
                                 {
                                     DataType = S7.Net.DataType.DataBlock,
-                                    DB = iDb1,
+                                    DB = db,
                                     StartByteAdr = iStart,
                                     Value = t.DataValue,
                                     VarType = MapS7Type(t.DataType),
@@ -653,10 +652,10 @@ namespace PRIRATIX.Device.PLC
                             {
                                 string strDb = m.Groups[1].Value;
                                 string strStart = m.Groups[2].Value;
-                                if (int.TryParse(strDb, out int iDb1) && iDb != iDb1)
+                                if (int.TryParse(strDb, out int db) && iDb != db)
                                 {
                                     packed &= next < 0;
-                                    iDb = iDb1;
+                                    iDb = db;
                                 }
                                 if (int.TryParse(strStart, out int iStart))
                                 {
@@ -672,11 +671,11 @@ namespace PRIRATIX.Device.PLC
                                         encoding = new UTF8Encoding();
                                         string data = Convert.ToString(t.DataValue);
                                         var val = Encoding.Unicode.GetBytes(data);
-                                        Reverse(val);
+                                        SwapBytePairs(val);
                                         // Big-endian character count, used for both header words
                                         // of the UTF-16 layout.
                                         var len = BitConverter.GetBytes((Int16)(val.Length / 2));
-                                        Reverse(len);
+                                        SwapBytePairs(len);
                                         bytesList.AddRange(len);//×ÖÖ¸ÕëÏà¶ÔÆ«ÒÆ
                                         bytesList.AddRange(len);//×Ö·ûÊý
                                         bytesList.AddRange(val);//×Ö·û
@@ -729,8 +728,7 @@ namespace PRIRATIX.Device.PLC
                             {
                                 // One contiguous write from the lowest offset; parameters out of
                                 // address order were written one by one above.
-                                bool res = WriteMultipleBytes(buffer.ToList(), iDb, start);
-                                return res;
+                                return WriteMultipleBytes(buffer.ToList(), iDb, start);
                             }
                         }
                     }

@@ -105,24 +105,24 @@ namespace PRIRATIX.Device.PLC
                                 // int.Parse throws on an address the pattern rejects, and the
                                 // outer catch then returns null. The skip check in the loop below
                                 // is therefore never reached for that group.
-                                var dicList = groupItem.ToList().OrderBy(x => int.Parse(Regex.Match(x.Address, rule).Groups[2].Value)).ToList();
+                                var sortList = groupItem.ToList().OrderBy(x => int.Parse(Regex.Match(x.Address, rule).Groups[2].Value)).ToList();
 
                                 var totalStart = int.MaxValue;
-                                var m = int.MinValue;
-                                var n = int.MaxValue;
-                                var num = 0;
-                                var pre = int.MaxValue;
-                                var tail = 0;
-                                foreach (var dicItem in dicList)
+                                var lastStart = int.MinValue;
+                                var batchStart = int.MaxValue;
+                                var batchEnd = 0;
+                                var lastBatchStart = int.MaxValue;
+                                var lastLen = 0;
+                                foreach (var item in sortList)
                                 {
-                                    var matchs = Regex.Match(dicItem.Address, rule);
-                                    if (!matchs.Success || matchs.Groups.Count < 3) continue;
-                                    int.TryParse(matchs.Groups[2].Value, out int startAdr);
+                                    var match = Regex.Match(item.Address, rule);
+                                    if (!match.Success || match.Groups.Count < 3) continue;
+                                    int.TryParse(match.Groups[2].Value, out int startAdr);
 
                                     // Bytes and bools take Length bytes. Every other type takes
                                     // Length words, that is Length*2 bytes. The decode loop below
                                     // sizes them differently.
-                                    int numBytes = dicItem.DataType == typeof(byte).FullName || dicItem.DataType == typeof(bool).FullName ? dicItem.Length : dicItem.Length * 2;
+                                    int numBytes = item.DataType == typeof(byte).FullName || item.DataType == typeof(bool).FullName ? item.Length : item.Length * 2;
 
                                     //最小地址
                                     if (startAdr < totalStart)
@@ -131,52 +131,52 @@ namespace PRIRATIX.Device.PLC
                                     }
 
                                     //最大地址
-                                    if (startAdr > m)
+                                    if (startAdr > lastStart)
                                     {
-                                        m = startAdr;
-                                        tail = numBytes;
+                                        lastStart = startAdr;
+                                        lastLen = numBytes;
                                     }
 
                                     // 将第一次赋值
-                                    if (n == int.MaxValue)
+                                    if (batchStart == int.MaxValue)
                                     {
-                                        n = startAdr;
+                                        batchStart = startAdr;
                                     }
 
                                     var end = startAdr + numBytes;
                                     // 当地址的长度 > 200时，生成新的批次读取
                                     // An entry that opens its batch stays in it, however long.
-                                    if (end - n > 200 && startAdr != n)
+                                    if (end - batchStart > 200 && startAdr != batchStart)
                                     {
                                         //生成批次
                                         batches.Add(new ReadBatch
                                         {
-                                            Start = n,
-                                            Num = num - n,
+                                            Start = batchStart,
+                                            Num = batchEnd - batchStart,
                                         });
-                                        pre = n;
-                                        n = startAdr;
+                                        lastBatchStart = batchStart;
+                                        batchStart = startAdr;
                                     }
 
-                                    num = end;
+                                    batchEnd = end;
                                 }
 
-                                // Closes the last open range. The pre check stops that range from
-                                // being added twice.
-                                if (n != pre)
+                                // Closes the last open range. The lastBatchStart check stops that
+                                // range from being added twice.
+                                if (batchStart != lastBatchStart)
                                 {
                                     //生成批次
                                     batches.Add(new ReadBatch
                                     {
-                                        Start = n,
-                                        Num = num - n,
+                                        Start = batchStart,
+                                        Num = batchEnd - batchStart,
                                     });
                                 }
 
                                 // The buffer runs from the lowest offset to the end of the highest
                                 // entry. For example, entries at 0 (4 bytes) and 10 (2 bytes) give
                                 // 10 - 0 + 2 = 12 bytes.
-                                var totalBytes = m == totalStart ? tail : m - totalStart + tail;
+                                var totalBytes = lastStart == totalStart ? lastLen : lastStart - totalStart + lastLen;
 
                                 var data = new byte[totalBytes];
 
@@ -184,8 +184,8 @@ namespace PRIRATIX.Device.PLC
                                 {
                                     //多线程读取
                                     var threadCount = Math.Min(maxPoolSize, batches.Count);
-                                    // Batches are dealt round-robin. Worker ii reads batches ii,
-                                    // ii+threadCount, and so on. For example, 5 batches on 2
+                                    // Batches are dealt round-robin. Worker k reads batches k,
+                                    // k+threadCount, and so on. For example, 5 batches on 2
                                     // workers gives cycle 3, with worker 0 taking batches 0, 2 and
                                     // 4.
                                     var cycle = (int)Math.Ceiling((1.0 * batches.Count) / threadCount);
@@ -194,26 +194,26 @@ namespace PRIRATIX.Device.PLC
                                         var tasks = new List<Task>();
                                         for (var i = 0; i < threadCount; i++)
                                         {
-                                            var ii = i;
+                                            var worker = i;
                                             tasks.Add(Task.Run(() =>
                                             {
                                                 for (int j = 0; j < cycle; j++)
                                                 {
-                                                    var kk = threadCount * j + ii;
-                                                    if (kk >= batches.Count) break;
+                                                    var index = threadCount * j + worker;
+                                                    if (index >= batches.Count) break;
 
-                                                    var batch = batches[kk];
-                                                    var dat = ReadMultipleBytes(batch.Num, iDb, batch.Start);
+                                                    var batch = batches[index];
+                                                    var bytes = ReadMultipleBytes(batch.Num, iDb, batch.Start);
                                                     // A short or failed batch throws. WaitAll then
                                                     // raises an AggregateException, and the whole read
                                                     // returns null.
-                                                    if (dat != null && dat.Count == batch.Num)
+                                                    if (bytes != null && bytes.Count == batch.Num)
                                                     {
                                                         lock (dataLocker)
                                                         {
                                                             // Batches do not overlap, but the shared data array
                                                             // is still written under dataLocker.
-                                                            Array.Copy(dat.ToArray(), 0, data, batch.Start - totalStart, batch.Num);
+                                                            Array.Copy(bytes.ToArray(), 0, data, batch.Start - totalStart, batch.Num);
                                                         }
                                                     }
                                                     else
@@ -232,34 +232,33 @@ namespace PRIRATIX.Device.PLC
                                 }
 
                                 //将读取值写入字典
-                                for (int i = 0; i < dicList.Count; i++)
+                                for (int i = 0; i < sortList.Count; i++)
                                 {
-                                    var matchs = Regex.Match(dicList[i].Address, rule);
-                                    if (!matchs.Success || matchs.Groups.Count < 3) continue;
-                                    int.TryParse(matchs.Groups[2].Value, out int index);//Index start
+                                    var match = Regex.Match(sortList[i].Address, rule);
+                                    if (!match.Success || match.Groups.Count < 3) continue;
+                                    int.TryParse(match.Groups[2].Value, out int index);//Index start
                                     byte bitAddr = 0;
-                                    if (matchs.Groups.Count >= 4)
+                                    if (match.Groups.Count >= 4)
                                     {
-                                        byte.TryParse(matchs.Groups[3].Value, out bitAddr);
+                                        byte.TryParse(match.Groups[3].Value, out bitAddr);
                                     }
-                                    var len = dicList[i].Length * 2;
+                                    var len = sortList[i].Length * 2;
 
                                     //判断是否长度为byte，如果是，则通过bit.length取值
-                                    var rule1 = @"^DB([\d]+).DBX|DBB([\d]+)[.]?([\d]{0,2})$";
-                                    var mth = Regex.Match(dicList[i].Address, rule1);
-                                    if (mth.Success)
+                                    var pattern = @"^DB([\d]+).DBX|DBB([\d]+)[.]?([\d]{0,2})$";
+                                    if (Regex.Match(sortList[i].Address, pattern).Success)
                                     {
-                                        len = dicList[i].Length;
+                                        len = sortList[i].Length;
                                     }
 
                                     byte[] b = new byte[len];
                                     Array.Copy(data, index - totalStart, b, 0, len);
 
-                                    dicList[i].DataValue = MapS7Val(dicList[i].DataType, b, bitAddr);
+                                    sortList[i].DataValue = MapS7Val(sortList[i].DataType, b, bitAddr);
                                 }
 
                                 //列表添加
-                                listRes.AddRange(dicList);
+                                listRes.AddRange(sortList);
                             }
 
                             // Null is returned unless every requested entry was decoded. The
@@ -293,12 +292,12 @@ namespace PRIRATIX.Device.PLC
                         list.ForEach(t =>
                         {
                             var reg = new Regex($"^DB([\\d]+).[a-zA-Z]*([\\d]+)[.]?([\\d]{{0,2}})$");
-                            var mth = reg.Match(t.Address);
-                            if (mth.Success && mth.Groups.Count >= 3)
+                            var match = reg.Match(t.Address);
+                            if (match.Success && match.Groups.Count >= 3)
                             {
-                                var db = mth.Groups[1].Value;
-                                var db2 = mth.Groups[2].Value;
-                                if (int.TryParse(db, out int dbNo))
+                                var strDb = match.Groups[1].Value;
+                                var strStart = match.Groups[2].Value;
+                                if (int.TryParse(strDb, out int dbNo))
                                 {
                                     if (iDb != dbNo)
                                     {
@@ -306,14 +305,14 @@ namespace PRIRATIX.Device.PLC
                                     }
                                 }
 
-                                if (!int.TryParse(db2, out int start)) return;
+                                if (!int.TryParse(strStart, out int start)) return;
 
                                 // Count is set to Length*2 for every type, following the word-size
                                 // rule used in Read.
                                 var dataItem = new DataItem { DataType = DataType.DataBlock, DB = dbNo, StartByteAdr = start, Value = t.DataValue, VarType = MapS7Type(t.DataType), Count = t.Length * 2 };
                                 if (dataItem.VarType == VarType.Bit)
                                 {
-                                    if (byte.TryParse(mth.Groups[3].Value, out byte bit))
+                                    if (byte.TryParse(match.Groups[3].Value, out byte bit))
                                     {
                                         dataItem.BitAdr = bit;
                                     }
