@@ -14,18 +14,18 @@ namespace PRIRATIX.Device.PLC
     public class Comm_OPC : IPlcComm, IDisposable
     {
         OpcRcw.Da.IOPCServer opc;
-        Type type;
+        Type serverType;
         public string ServerUrl { get; set; }
         public int Timeout { get; set; }
         private Comm_OPC(string remote, string server)
         {
-            type = Type.GetTypeFromProgID(server, remote);
+            serverType = Type.GetTypeFromProgID(server, remote);
         }
-        int group = 0;
-        int item = 0;
+        int clientGroupHandle = 0;
+        int clientItemHandle = 0;
         Guid guid;
         Dictionary<string, int> groupIdList = new Dictionary<string, int>();
-        Dictionary<string, object> pobjGroup1List = new Dictionary<string, object>();
+        Dictionary<string, object> groupObjectList = new Dictionary<string, object>();
         /// <summary>
         /// Locale 0x407 is sent to the server as the client locale; the comment at the call gives
         /// it as German.
@@ -39,7 +39,7 @@ namespace PRIRATIX.Device.PLC
         public bool Connect()
         {
             guid = typeof(OpcRcw.Da.IOPCItemMgt).GUID;
-            opc = (OpcRcw.Da.IOPCServer)Activator.CreateInstance(type);
+            opc = (OpcRcw.Da.IOPCServer)Activator.CreateInstance(serverType);
             return true;
         }
 
@@ -51,16 +51,16 @@ namespace PRIRATIX.Device.PLC
             {
                 opc.RemoveGroup(groupIdList[name], 0);
 
-                if (pobjGroup1List[name] != null)
+                if (groupObjectList[name] != null)
                 {
-                    Marshal.ReleaseComObject(pobjGroup1List[name]);
-                    pobjGroup1List[name] = null;
+                    Marshal.ReleaseComObject(groupObjectList[name]);
+                    groupObjectList[name] = null;
                 }
             }
             // The groups are gone with the server, so a second DisConnect, or Dispose after
             // one, has none left to remove.
             groupIdList.Clear();
-            pobjGroup1List.Clear();
+            groupObjectList.Clear();
             if (opc != null)
             {
                 Marshal.ReleaseComObject(opc);
@@ -202,7 +202,7 @@ namespace PRIRATIX.Device.PLC
         public bool AddGroup(string groupName, int bActive, int updateRate, out string error)
         {
             error = "";
-            int ServerGroup;
+            int revisedUpdateRate;
             float percentDeadband = 0f;
             int iTimeBias = 0;
             GCHandle hTime = GCHandle.Alloc(iTimeBias, GCHandleType.Pinned);
@@ -210,24 +210,24 @@ namespace PRIRATIX.Device.PLC
             Guid RIID = typeof(OpcRcw.Da.IOPCItemMgt).GUID;
             try
             {
-                int error1;
-                object groupUnknow;
-                // The server group handle comes back in ServerGroup, but error1 is the value
-                // stored in groupIdList, and DisConnect later passes it to RemoveGroup.
+                int serverGroup;
+                object groupObject;
+                // The server group handle is stored in groupIdList, and DisConnect later passes it
+                // to RemoveGroup.
                 opc.AddGroup(
                     groupName,//组名
                     bActive, //是否激活
                     updateRate,//刷新周期
-                    group++,//客户端组ID
+                    clientGroupHandle++,//客户端组ID
                     hTime.AddrOfPinnedObject(),//与客户端进行通讯使用的时区为本地时区
                     hDeadband.AddrOfPinnedObject(),//不感应带为0%
                     LOCALE_ID, //客户端使用的地区为德国
-                    out error1,//返回组是否建立成功
-                    out ServerGroup,//ServerGroup标记返回的服务器组ID                    
+                    out serverGroup,//返回的服务器组ID
+                    out revisedUpdateRate,//服务器实际使用的刷新周期
                     ref guid,//程序返回请求的IID_IOPCItemMgt接口指针
-                    out groupUnknow);//返回的接口指针
-                groupIdList.Add(groupName, error1);
-                pobjGroup1List.Add(groupName, groupUnknow);
+                    out groupObject);//返回的接口指针
+                groupIdList.Add(groupName, serverGroup);
+                groupObjectList.Add(groupName, groupObject);
                 return true;
             }
             catch (Exception ex)
@@ -254,23 +254,23 @@ namespace PRIRATIX.Device.PLC
                 itemDef[i].szAccessPath = "";//访问路径
                 itemDef[i].szItemID = itemsName[i];//数据项
                 itemDef[i].bActive = 1;//将数据项的激活状态
-                itemDef[i].hClient = item++;//数据项的客户端句柄
+                itemDef[i].hClient = clientItemHandle++;//数据项的客户端句柄
                 itemDef[i].dwBlobSize = 0;
                 itemDef[i].pBlob = System.IntPtr.Zero;
                 itemDef[i].vtRequestedDataType = (Int16)tagTypeList[i];// 数据类型与标记的数据类型一致
             }
             IntPtr errors = new IntPtr();
-            IntPtr temp_result = new IntPtr();
+            IntPtr results = new IntPtr();
             try
             {
                 Object objMgt;//iOPCItemMgt表示组一级的接口指针
                 Guid RIID = guid;
                 opc.GetGroupByName(groupName, ref RIID, out objMgt);
                 /*************************** add data item **********************/
-                ((IOPCItemMgt)objMgt).AddItems(itemsName.Length, itemDef, out temp_result, out errors);
+                ((IOPCItemMgt)objMgt).AddItems(itemsName.Length, itemDef, out results, out errors);
                 int[] pErr = new int[itemsName.Length];
                 Marshal.Copy(errors, pErr, 0, itemsName.Length);
-                IntPtr pos = temp_result;
+                IntPtr pos = results;
                 int len = 0;
                 // New server handles are appended after the leading positive entries of itemsID,
                 // so that array must have room for all added items after them.
@@ -314,10 +314,10 @@ namespace PRIRATIX.Device.PLC
             }
             finally
             {
-                if (temp_result != IntPtr.Zero)
+                if (results != IntPtr.Zero)
                 {
-                    Marshal.FreeCoTaskMem(temp_result);
-                    temp_result = IntPtr.Zero;
+                    Marshal.FreeCoTaskMem(results);
+                    results = IntPtr.Zero;
                 }
                 if (errors != IntPtr.Zero)
                 {
@@ -344,8 +344,8 @@ namespace PRIRATIX.Device.PLC
                 opc.GetGroupByName(groupName, ref RIID, out objMgt);
                 if (objMgt != null)
                 {
-                    OpcRcw.Da.IOPCSyncIO plc1 = (IOPCSyncIO)objMgt;
-                    plc1.Read(OpcRcw.Da.OPCDATASOURCE.OPC_DS_DEVICE, itemID.Length, itemID, out pValues, out pErrors);
+                    OpcRcw.Da.IOPCSyncIO syncIO = (IOPCSyncIO)objMgt;
+                    syncIO.Read(OpcRcw.Da.OPCDATASOURCE.OPC_DS_DEVICE, itemID.Length, itemID, out pValues, out pErrors);
                     int[] pErr = new int[itemID.Length];
                     Marshal.Copy(pErrors, pErr, 0, itemID.Length);  //PLC的OPC服务器如果出现错误,返回的C++中的HRESULT实际代表了错误的代码,OPC服务器并没有报错,pErrors可以返回错误值
                     OpcRcw.Da.OPCITEMSTATE[] opcItems = new OpcRcw.Da.OPCITEMSTATE[itemID.Length];//待读取的组
@@ -401,8 +401,8 @@ namespace PRIRATIX.Device.PLC
                 opc.GetGroupByName(groupName, ref RIID, out objMgt);
                 if (objMgt != null)
                 {
-                    IOPCSyncIO plc1 = (IOPCSyncIO)objMgt;
-                    plc1.Write(itemID.Length, itemID, values, out errors);
+                    IOPCSyncIO syncIO = (IOPCSyncIO)objMgt;
+                    syncIO.Write(itemID.Length, itemID, values, out errors);
                     int[] pErr = new int[itemID.Length];
                     Marshal.Copy(errors, pErr, 0, itemID.Length);
                     for (int i = 0; i < itemID.Length; i++)

@@ -50,18 +50,17 @@ namespace PRIRATIX.Device.PLC
             List<PlcParam> list = obj as List<PlcParam>;
             if (list != null && list.Count > 0)
             {
-                Opc.Ua.NodeId[] ls = new Opc.Ua.NodeId[list.Count];
+                Opc.Ua.NodeId[] nodeIds = new Opc.Ua.NodeId[list.Count];
                 for (int i = 0; i < list.Count; i++)
                 {
-                    var t = new Opc.Ua.NodeId(list[i].Address);
-                    ls[i] = t;
+                    nodeIds[i] = new Opc.Ua.NodeId(list[i].Address);
                 }
                 List<Opc.Ua.DataValue> result = new List<Opc.Ua.DataValue>();
                 lock (locker) {
                     Connect();
                     if (opc.Connected)
                     {
-                        result = opc.ReadNodes(ls);
+                        result = opc.ReadNodes(nodeIds);
                     }
                 }
                 // Returns null if the session could not be opened or if the count of values
@@ -102,8 +101,7 @@ namespace PRIRATIX.Device.PLC
                     Connect();
                     if (opc.Connected)
                     {
-                        bool result = opc.WriteNodes(keys, values);
-                        return result;
+                        return opc.WriteNodes(keys, values);
                     }
                 }
                

@@ -22,9 +22,9 @@ namespace PRIRATIX.Device.PLC
         public Comm_TCP(string serverUrl)
         {
             //serverUrl=ip:port
-            string[] ips = serverUrl.Split(':');
-            IPAddress ip = IPAddress.Parse(ips[0]);
-            int port = int.Parse(ips[1]);
+            string[] parts = serverUrl.Split(':');
+            IPAddress ip = IPAddress.Parse(parts[0]);
+            int port = int.Parse(parts[1]);
             remote = new IPEndPoint(ip, port);
             // The default of 500 ms is used both for the socket timeouts and for the polling in
             // Read.
@@ -58,8 +58,8 @@ namespace PRIRATIX.Device.PLC
         {
             // Polls every 50 ms. Example: a timeout of 500 gives 500 / 50 + 1 = 11 polls, about
             // 550 ms in all.
-            int timeTimeOut = Timeout / 50 + 1;
-            for (int i = 0; i < timeTimeOut; i++)
+            int polls = Timeout / 50 + 1;
+            for (int i = 0; i < polls; i++)
             {
                 //判断是否读取成功,不成功则延时一段时间再读取
                 if (socket == null || !socket.Connected)
@@ -71,11 +71,11 @@ namespace PRIRATIX.Device.PLC
                 // across several calls.
                 if (socket.Available > 0)
                 {
-                    byte[] lens = new byte[this.socket.Available];
+                    byte[] data = new byte[this.socket.Available];
                     // Bytes that arrive after the buffer is sized wait for the next call.
-                    stream.Read(lens, 0, lens.Length);
+                    stream.Read(data, 0, data.Length);
                     stream.Flush();
-                    return lens;
+                    return data;
                 }
                 System.Threading.Thread.Sleep(50);
             }

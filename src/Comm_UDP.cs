@@ -25,9 +25,9 @@ namespace PRIRATIX.Device.PLC
         /// </summary>
         public Comm_UDP(string serverUrl)
         {
-            var url = serverUrl.Split(':');
-            IPAddress ip = IPAddress.Parse(url[0]);
-            int port = int.Parse(url[1]);
+            var parts = serverUrl.Split(':');
+            IPAddress ip = IPAddress.Parse(parts[0]);
+            int port = int.Parse(parts[1]);
             remote = new IPEndPoint(ip, port);
             Timeout = 500;
         }
@@ -48,8 +48,8 @@ namespace PRIRATIX.Device.PLC
         {
             // Polls every 50 ms for about Timeout ms; with the default 500 that is 11 checks,
             // roughly 550 ms before null is returned.
-            int i = Timeout / 50 + 1;
-            for (int j = 0; j < i; j++)
+            int polls = Timeout / 50 + 1;
+            for (int i = 0; i < polls; i++)
             {
                 if (socket == null || !socket.Connected)
                 {
@@ -80,14 +80,14 @@ namespace PRIRATIX.Device.PLC
 
         public object Write(object obj)
         {
-            byte[] datas = (byte[])obj;
+            byte[] data = (byte[])obj;
             if (socket == null || !socket.Connected)
             {
                 Connect();
             }
             // Reconnects lazily, so Write works without an explicit Connect call; obj must be a
             // byte array or the cast throws.
-            socket.SendTo(datas, remote);
+            socket.SendTo(data, remote);
             return true;
         }
 
